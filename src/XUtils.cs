@@ -12,7 +12,7 @@ using Autodesk.Revit.DB.Structure;
 
 namespace XAreaApp
 {
-    public class XUtils
+    public static class XUtils
     {
         static string illegalChars = "\\:{}[]|;<>?`~";
         private static readonly string xLabName = "[X]LAB";
@@ -53,7 +53,7 @@ namespace XAreaApp
         /// or reversed, so it fixes the direction of the chain. Empty or single-curve input is left
         /// unchanged. Throws as soon as one curve has no follower among the curves still unsorted.
         /// </summary>
-        public static void SortCurvesContiguous(IList<Curve> curves)
+        public static void SortCurvesContiguous(this IList<Curve> curves)
         {
             int n = curves.Count;
 
@@ -1316,7 +1316,7 @@ namespace XAreaApp
         /// <summary>
         /// Uses Revit's default tolerance instead of _eps.
         /// </summary>
-        public static bool IsVertical(Line line)
+        public static bool IsVertical(this Line line)
         {
             return XYZ.BasisZ.IsAlmostEqualTo(line.Direction)
               || XYZ.BasisZ.IsAlmostEqualTo(
@@ -1344,7 +1344,7 @@ namespace XAreaApp
             XYZ q = e.Evaluate(1.0);
             return IsHorizontal(q - p);
         }
-        public static bool IsHorizontal(Line l)
+        public static bool IsHorizontal(this Line l)
         {
             XYZ p = l.GetEndPoint(0);
             XYZ q = l.GetEndPoint(1);
@@ -1364,7 +1364,7 @@ namespace XAreaApp
             return tolerance > Math.Abs(a);
         }
 
-        public static bool IsEqual(double a, double b)
+        public static bool IsEqual(this double a, double b)
         {
             return XUtils.IsZero(b - a);
         }

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace XAreaApp.Areas
 {
-    public partial class AreaCalculationUI : Form
+    public partial class AreaCalculationUI : System.Windows.Forms.Form
     {
         /// <summary>
         /// Combo box entry for one area schedule; ToString supplies the text the ComboBox displays.
