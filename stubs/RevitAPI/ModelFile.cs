@@ -83,7 +83,11 @@ namespace Autodesk.Revit.DB
             else if (Enum.TryParse(name, out BuiltInParameter bip))
                 p = e.get_Parameter(bip) ?? e.AddParameter(bip, (StorageType)Enum.Parse(typeof(StorageType), (string)x.Attribute("t") ?? "String"));
             else
-                p = e.LookupParameter(name) ?? e.AddParameter(new InternalDefinition(name, (StorageType)Enum.Parse(typeof(StorageType), (string)x.Attribute("t") ?? "String")));
+            {
+                var spec = x.Attribute("s") == null ? null : new ForgeTypeId((string)x.Attribute("s"));
+                var storage = x.Attribute("t") != null ? (StorageType)Enum.Parse(typeof(StorageType), (string)x.Attribute("t")) : spec != null ? Definition.StorageOf(spec) : StorageType.String;
+                p = e.LookupParameter(name) ?? e.AddParameter(new InternalDefinition(name, storage, BuiltInParameter.INVALID, spec));
+            }
             p.IsReadOnly = (bool?)x.Attribute("readOnly") ?? p.IsReadOnly;
             string v = (string)x.Attribute("v");
             if (v == null) return;
@@ -170,8 +174,8 @@ namespace Autodesk.Revit.DB
             {
                 var px = new XElement("P", new XAttribute("n", p.Definition.Name));
                 if (p.Definition.Guid != Guid.Empty) px.SetAttributeValue("g", p.Definition.Guid);
-                if (p.Definition is ExternalDefinition) px.SetAttributeValue("s", p.Definition.DataType);
-                else px.SetAttributeValue("t", p.StorageType);
+                px.SetAttributeValue("s", p.Definition.DataType);
+                if (!(p.Definition is ExternalDefinition)) px.SetAttributeValue("t", p.StorageType);
                 if (p.IsReadOnly) px.SetAttributeValue("readOnly", true);
                 if (p.value != null) px.SetAttributeValue("v", p.value is double d ? d.ToString("R", inv) : Convert.ToString(p.value, inv));
                 x.Add(px);
