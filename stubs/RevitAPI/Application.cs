@@ -16,7 +16,7 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string Username { get; set; } = Environment.UserName;
         /// <summary>Family templates shipped with the stand-in, beside this assembly.</summary>
-        public string FamilyTemplatePath { get; set; } = Path.Combine(Path.GetDirectoryName(typeof(Application).Assembly.Location), "FamilyTemplates");
+        public string FamilyTemplatePath { get; set; } = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Application).Assembly.CodeBase).LocalPath), "FamilyTemplates");
         public string SharedParametersFilename { get; set; } = "";
         public double ShortCurveTolerance => 1.0 / 256.0;
 

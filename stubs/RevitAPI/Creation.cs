@@ -53,7 +53,6 @@ namespace Autodesk.Revit.Creation
 
         FamilyInstance Place(XYZ location, FamilySymbol symbol)
         {
-            if (!symbol.IsActive && !doc.IsFamilyDocument) symbol.Activate();
             var fi = new FamilyInstance { point = location, typeId = symbol.Id.Value, categoryId = symbol.categoryId };
             return doc.AddElement(fi, symbol.Name);
         }
