@@ -14,7 +14,7 @@ namespace Autodesk.Revit.ApplicationServices
         internal readonly List<Document> documents = new List<Document>();
         int families;
 
-        public string Username { get; set; } = Environment.UserName;
+        public string Username => Environment.UserName;
         /// <summary>Family templates shipped with the stand-in, beside this assembly.</summary>
         public string FamilyTemplatePath { get; set; } = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Application).Assembly.CodeBase).LocalPath), "FamilyTemplates");
         public string SharedParametersFilename { get; set; } = "";
@@ -60,13 +60,12 @@ namespace Autodesk.Revit.DB
         public DefinitionGroups Groups => new DefinitionGroups(this);
     }
 
-    public class DefinitionGroups : IEnumerable<DefinitionGroup>
+    public class DefinitionGroups
     {
         readonly DefinitionFile file;
         internal DefinitionGroups(DefinitionFile definitionFile) { file = definitionFile; }
         List<DefinitionGroup> Read() => File.ReadAllLines(file.Filename).Where(l => l.StartsWith("GROUP\t"))
             .Select(l => new DefinitionGroup(file, l.Split('\t')[2], int.Parse(l.Split('\t')[1]))).ToList();
-        public DefinitionGroup get_Item(string name) => Read().FirstOrDefault(g => g.Name == name);
         public DefinitionGroup Create(string name)
         {
             var groups = Read();
@@ -75,8 +74,6 @@ namespace Autodesk.Revit.DB
             File.AppendAllText(file.Filename, "GROUP\t" + id + "\t" + name + Environment.NewLine);
             return new DefinitionGroup(file, name, id);
         }
-        public IEnumerator<DefinitionGroup> GetEnumerator() => Read().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class DefinitionGroup
@@ -88,14 +85,13 @@ namespace Autodesk.Revit.DB
         public Definitions Definitions => new Definitions(this);
     }
 
-    public class Definitions : IEnumerable<Definition>
+    public class Definitions
     {
         readonly DefinitionGroup group;
         internal Definitions(DefinitionGroup definitionGroup) { group = definitionGroup; }
         List<Definition> Read() => File.ReadAllLines(group.file.Filename).Select(l => l.Split('\t'))
             .Where(f => f[0] == "PARAM" && f[4] == group.id.ToString())
             .Select(f => (Definition)new ExternalDefinition(f[2], new ForgeTypeId(f[3]), new Guid(f[1])) { Description = f[5], Visible = f[6] == "1" }).ToList();
-        public Definition get_Item(string name) => Read().FirstOrDefault(d => d.Name == name);
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
             if (Read().Any(d => d.Name == options.Name)) throw new ArgumentException("The parameter already exists in the group.");
@@ -104,8 +100,6 @@ namespace Autodesk.Revit.DB
                 options.Description.Replace('\t', ' ').Replace('\n', ' '), options.Visible ? "1" : "0") + Environment.NewLine);
             return new ExternalDefinition(options.Name, options.Type, guid) { Description = options.Description, Visible = options.Visible };
         }
-        public IEnumerator<Definition> GetEnumerator() => Read().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ExternalDefinitionCreationOptions
@@ -116,7 +110,6 @@ namespace Autodesk.Revit.DB
         public Guid GUID { get; set; } = Guid.Empty;
         public string Description { get; set; } = "";
         public bool Visible { get; set; } = true;
-        public bool UserModifiable { get; set; } = true;
     }
 
     public class CategorySet : IEnumerable<Category>
@@ -129,7 +122,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
         public bool Contains(Category category) => items.Any(c => c.Id == category.Id);
-        public int Size => items.Count;
         public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -157,8 +149,6 @@ namespace Autodesk.Revit.DB
 
         static string Key(Definition d) => d.Guid != Guid.Empty ? d.Guid.ToString() : d.Name;
         public bool Contains(Definition definition) => map.ContainsKey(Key(definition));
-        public int Size => map.Count;
-        public Binding get_Item(Definition definition) => map.TryGetValue(Key(definition), out var b) ? b.binding : null;
 
         public bool Insert(Definition definition, Binding binding, ForgeTypeId groupTypeId) =>
             !Contains(definition) && ReInsert(definition, binding, groupTypeId);

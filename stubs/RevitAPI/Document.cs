@@ -64,7 +64,6 @@ namespace Autodesk.Revit.DB
         public Creation.Document Create => new Creation.Document(this);
         public Creation.FamilyItemFactory FamilyCreate => new Creation.FamilyItemFactory(this);
         public Units GetUnits() => units;
-        public void SetUnits(Units u) { Modify(); units.CopyFrom(u); }
 
         public Element GetElement(ElementId id) => id != null && elements.TryGetValue(id.Value, out var e) ? e : null;
         public Element GetElement(string uniqueId) => elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
@@ -166,7 +165,6 @@ namespace Autodesk.Revit.DB
             internalEdit++;
             var style = AddElement(new GraphicsStyle(), name);
             internalEdit--;
-            style.styleCategoryId = id;
             c.styleId = style.Id.Value;
             return c;
         }
@@ -257,7 +255,6 @@ namespace Autodesk.Revit.DB
         }
 
         public bool HasStarted() => status != TransactionStatus.Uninitialized;
-        public TransactionStatus GetStatus() => status;
         public FailureHandlingOptions GetFailureHandlingOptions() => options;
         public void SetFailureHandlingOptions(FailureHandlingOptions failureOptions) { options = failureOptions; }
 
@@ -358,7 +355,6 @@ namespace Autodesk.Revit.DB
         internal FailuresAccessor(Document document) { doc = document; }
         public IList<FailureMessageAccessor> GetFailureMessages() => doc.failures.ToList();
         public void DeleteWarning(FailureMessageAccessor failure) => doc.failures.Remove(failure);
-        public Document GetDocument() => doc;
     }
 
     public abstract class ElementFilter
@@ -412,7 +408,6 @@ namespace Autodesk.Revit.DB
         List<Element> Evaluate() => source().Where(e => filters.All(f => f(e))).OrderBy(e => e.Id.Value).ToList();
         public Element FirstElement() => Evaluate().FirstOrDefault();
         public ICollection<ElementId> ToElementIds() => Evaluate().Select(e => e.Id).ToList();
-        public IList<Element> ToElements() => Evaluate();
         public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(Evaluate());
         public IEnumerator<Element> GetEnumerator() => Evaluate().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -84,7 +84,6 @@ namespace Autodesk.Revit.DB
             doc.Modify();
             foreach (var id in elementIds) hidden.Add(id.Value);
         }
-        public bool IsElementHidden(ElementId id) => hidden.Contains(id.Value);
 
         internal virtual bool Shows(Element e) => shows.Contains(e.Id.Value) || e.ownerViewId == Id.Value;
         internal IEnumerable<Element> Shown() => doc.elements.Values.Where(e => e != this && Shows(e) && !hidden.Contains(e.Id.Value));
@@ -114,7 +113,6 @@ namespace Autodesk.Revit.DB
         public View3D() { viewType = ViewType.ThreeD; }
         public bool IsLocked => locked;
         public void SetSectionBox(BoundingBoxXYZ boundingBox) { doc.Modify(); sectionBox = boundingBox; }
-        public BoundingBoxXYZ GetSectionBox() => sectionBox;
         internal override void Write(XElement x) { base.Write(x); x.SetAttributeValue("locked", locked); }
         internal override void Read(XElement x) { base.Read(x); locked = (bool?)x.Attribute("locked") ?? false; }
     }
@@ -211,18 +209,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class GraphicsStyle : Element
-    {
-        internal long styleCategoryId;
-        public Category GraphicsStyleCategory => doc.GetCategory(styleCategoryId);
-    }
+    public class GraphicsStyle : Element { }
 
     public class LinePatternElement : Element { }
 
     public class TextNoteOptions
     {
-        public TextNoteOptions() { }
-        public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public HorizontalTextAlignment HorizontalAlignment { get; set; }
     }
@@ -230,7 +222,6 @@ namespace Autodesk.Revit.DB
     public class TextNote : Element
     {
         internal string text = "";
-        public string Text => text;
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options)
         {
             if (!(document.GetElement(options.TypeId) is TextNoteType)) throw new ArgumentException("The options name no text type.");
@@ -363,7 +354,6 @@ namespace Autodesk.Revit.DB
         internal bool adaptive;
         internal Transform coordinates = Transform.Identity;
         public XYZ Position => coordinates.Origin;
-        public Transform GetCoordinateSystem() => coordinates;
         public void SetCoordinateSystem(Transform coordinateSystem)
         {
             doc.Modify();
@@ -467,28 +457,18 @@ namespace Autodesk.Revit.DB
 
     public class FolderItemInfo
     {
-        internal FolderItemInfo(ElementId id, string name) { ElementId = id; Name = name; }
+        internal FolderItemInfo(ElementId id) { ElementId = id; }
         public ElementId ElementId { get; }
-        public string Name { get; }
     }
 
     /// <summary>Browser folders: the parameters schedules or sheets are grouped by, from the model file.</summary>
     public class BrowserOrganization
     {
-        readonly Document doc;
         readonly List<long> parameters;
-        BrowserOrganization(Document document, List<long> folderParameters) { doc = document; parameters = folderParameters; }
-        public static BrowserOrganization GetCurrentBrowserOrganizationForSchedules(Document document) => new BrowserOrganization(document, document.scheduleFolders);
-        public static BrowserOrganization GetCurrentBrowserOrganizationForSheets(Document document) => new BrowserOrganization(document, document.sheetFolders);
-        public IList<FolderItemInfo> GetFolderItems(ElementId elementId)
-        {
-            var e = doc.GetElement(elementId);
-            return parameters.Select(id =>
-            {
-                var p = doc.GetElement(new ElementId(id)) is ParameterElement pe ? e.get_Parameter(pe.GetDefinition()) : e.get_Parameter((BuiltInParameter)id);
-                return new FolderItemInfo(new ElementId(id), p?.AsValueString() ?? "");
-            }).ToList();
-        }
+        BrowserOrganization(List<long> folderParameters) { parameters = folderParameters; }
+        public static BrowserOrganization GetCurrentBrowserOrganizationForSchedules(Document document) => new BrowserOrganization(document.scheduleFolders);
+        public static BrowserOrganization GetCurrentBrowserOrganizationForSheets(Document document) => new BrowserOrganization(document.sheetFolders);
+        public IList<FolderItemInfo> GetFolderItems(ElementId elementId) => parameters.Select(id => new FolderItemInfo(new ElementId(id))).ToList();
     }
 }
 

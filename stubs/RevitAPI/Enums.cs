@@ -30,7 +30,6 @@ namespace Autodesk.Revit.DB
         HOST_AREA_COMPUTED = -1012,
         LEVEL_IS_BUILDING_STORY = -1013,
         ALL_MODEL_INSTANCE_COMMENTS = -1010,
-        ELEM_PARTITION_PARAM = -1011,
         TEXT_BOX_VISIBLE = -1020,
         LINE_COLOR = -1021,
         LINE_PEN = -1022,
@@ -46,23 +45,22 @@ namespace Autodesk.Revit.DB
 
     public enum ViewType
     {
-        Undefined, FloorPlan, AreaPlan, CeilingPlan, Section, Elevation, ThreeD, Schedule, DrawingSheet,
-        DraftingView, Legend, Report, CostReport, ColumnSchedule, Internal, LoadsReport, PanelSchedule,
+        Undefined, FloorPlan, AreaPlan, ThreeD, Schedule, DrawingSheet, Report, CostReport, ColumnSchedule, Internal, LoadsReport, PanelSchedule,
         PresureLossReport, ProjectBrowser, Rendering, SystemBrowser, Walkthrough
     }
 
     public enum ElementTypeGroup { TextNoteType }
-    public enum HorizontalTextAlignment { Left, Center, Right }
+    public enum HorizontalTextAlignment { Left, Center }
     public enum GraphicsStyleType { Projection, Cut }
-    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
+    public enum SpatialElementBoundaryLocation { Finish, Center }
     public enum SpatialElementType { Room, Area, Space }
     public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
-    public enum ModelUpdatesStatus { CurrentWithCentral, UpdatedInCentral, DeletedInCentral, NotYetInCentral }
-    public enum LinkedFileStatus { Loaded, Unloaded, NotFound, Invalid }
+    public enum ModelUpdatesStatus { CurrentWithCentral, UpdatedInCentral, DeletedInCentral }
+    public enum LinkedFileStatus { Loaded, Unloaded, NotFound }
     public enum UnitSystem { Imperial, Metric }
-    public enum AdaptivePointType { PlacementPoint, ShapeHandlePoint }
+    public enum AdaptivePointType { PlacementPoint }
     public enum TransactionStatus { Uninitialized, Started, Committed, RolledBack }
-    public enum FailureProcessingResult { Continue, ProceedWithRollBack }
+    public enum FailureProcessingResult { Continue }
 
     /// <summary>Revit's identifier for specs, units and parameter groups.</summary>
     public class ForgeTypeId : IEquatable<ForgeTypeId>
@@ -81,11 +79,9 @@ namespace Autodesk.Revit.DB
     {
         public static ForgeTypeId Length => new ForgeTypeId("spec:length");
         public static ForgeTypeId Area => new ForgeTypeId("spec:area");
-        public static ForgeTypeId Number => new ForgeTypeId("spec:number");
         public static class String { public static ForgeTypeId Text => new ForgeTypeId("spec:string.text"); }
         public static class Boolean { public static ForgeTypeId YesNo => new ForgeTypeId("spec:bool.yesno"); }
         public static class Int { public static ForgeTypeId Integer => new ForgeTypeId("spec:int.integer"); }
-        public static class Reference { public static ForgeTypeId Material => new ForgeTypeId("spec:reference.material"); }
     }
 
     public static class GroupTypeId
@@ -107,12 +103,12 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralType { NonStructural, UnknownFraming }
 }
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public }
 }
 
 namespace Autodesk.Revit.Attributes

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
     public class XYZ
     {
         const double Tolerance = 1.0e-6;
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
         public double Y { get; }
@@ -23,7 +22,6 @@ namespace Autodesk.Revit.DB
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
         public static XYZ operator *(XYZ a, double d) => new XYZ(a.X * d, a.Y * d, a.Z * d);
-        public static XYZ operator *(double d, XYZ a) => a * d;
         public static XYZ operator /(XYZ a, double d) => new XYZ(a.X / d, a.Y / d, a.Z / d);
 
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
@@ -32,7 +30,6 @@ namespace Autodesk.Revit.DB
         public XYZ Normalize() => this / GetLength();
         public double DistanceTo(XYZ o) => (this - o).GetLength();
         public XYZ Negate() => -this;
-        public bool IsZeroLength() => GetLength() == 0;
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, Tolerance);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) =>
             Math.Abs(X - o.X) <= tolerance && Math.Abs(Y - o.Y) <= tolerance && Math.Abs(Z - o.Z) <= tolerance;
@@ -44,7 +41,6 @@ namespace Autodesk.Revit.DB
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
-        public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
         public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
         public static UV operator /(UV a, double d) => new UV(a.U / d, a.V / d);
     }
@@ -95,7 +91,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class BoundingBoxUV
@@ -108,8 +103,8 @@ namespace Autodesk.Revit.DB
     public class Outline
     {
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public XYZ MinimumPoint { get; set; }
-        public XYZ MaximumPoint { get; set; }
+        public XYZ MinimumPoint { get; }
+        public XYZ MaximumPoint { get; }
     }
 
     public abstract class GeometryObject
@@ -130,19 +125,16 @@ namespace Autodesk.Revit.DB
         readonly List<Reference> items = new List<Reference>();
         public void Append(Reference reference) => items.Add(reference);
         public int Size => items.Count;
-        public Reference get_Item(int index) => items[index];
         public IEnumerator<Reference> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class ReferencePointArray : IEnumerable<ReferencePoint>
+    public class ReferencePointArray
     {
         readonly List<ReferencePoint> items = new List<ReferencePoint>();
         public void Append(ReferencePoint point) => items.Add(point);
         public int Size => items.Count;
         public ReferencePoint this[int index] => items[index];
-        public IEnumerator<ReferencePoint> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public abstract class Curve : GeometryObject
@@ -179,7 +171,6 @@ namespace Autodesk.Revit.DB
             if (endpoint1.DistanceTo(endpoint2) < 1.0e-9) throw new ArgumentException("The points are too close.");
             return new Line { p0 = endpoint1, p1 = endpoint2 };
         }
-        public XYZ Origin => p0;
         public XYZ Direction => (p1 - p0).Normalize();
         public override double Length => p0.DistanceTo(p1);
         public override XYZ Evaluate(double parameter, bool normalized) => p0 + (p1 - p0) * (normalized ? parameter : parameter / Length);
@@ -191,9 +182,6 @@ namespace Autodesk.Revit.DB
     {
         XYZ center, xAxis, yAxis;
         double radius, start, end;
-        public XYZ Center => center;
-        public double Radius => radius;
-        public XYZ Normal => xAxis.CrossProduct(yAxis);
 
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
             new Arc { center = center, radius = radius, start = startAngle, end = endAngle, xAxis = xAxis.Normalize(), yAxis = yAxis.Normalize() };
@@ -272,7 +260,6 @@ namespace Autodesk.Revit.DB
             return loop;
         }
         public void Append(Curve curve) => curves.Add(curve);
-        public int NumberOfCurves() => curves.Count;
         public bool IsOpen() => curves.Count == 0 || !curves.Last().GetEndPoint(1).IsAlmostEqualTo(curves[0].GetEndPoint(0));
         internal CurveLoop Map(Func<XYZ, XYZ> f) => Create(curves.Select(c => c.Map(f)).ToList());
         internal List<XYZ> Points() => curves.SelectMany(c => c.Tessellate().Take(c.Tessellate().Count - 1)).ToList();
@@ -301,8 +288,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Edge> items;
         internal EdgeArray(IEnumerable<Edge> edges) { items = edges.ToList(); }
-        public int Size => items.Count;
-        public Edge this[int index] => items[index];
         public IEnumerator<Edge> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -311,7 +296,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Face> items;
         internal FaceArray(IEnumerable<Face> faces) { items = faces.ToList(); }
-        public int Size => items.Count;
         public Face this[int index] => items[index];
         public IEnumerator<Face> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -381,7 +365,6 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces => new FaceArray(faces);
         public EdgeArray Edges => new EdgeArray(edges);
         public double Volume => volume;
-        public double SurfaceArea => faces.Sum(f => f.Area);
         internal override GeometryObject Transformed(Transform t) =>
             new Solid(faces.Select(f => (Face)f.Transformed(t)).ToList(), edges.Select(e => new Edge(e.AsCurve().Map(t.OfPoint))).ToList(), volume);
 
@@ -395,9 +378,7 @@ namespace Autodesk.Revit.DB
 
     public class SolidOptions
     {
-        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; GraphicsStyleId = graphicsStyleId; }
-        public ElementId MaterialId { get; set; }
-        public ElementId GraphicsStyleId { get; set; }
+        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { }
     }
 
     public static class GeometryCreationUtilities
@@ -431,7 +412,6 @@ namespace Autodesk.Revit.DB
     {
         public View View { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
-        public bool ComputeReferences { get; set; }
     }
 
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
@@ -449,8 +429,6 @@ namespace Autodesk.Revit.DB
         readonly GeometryElement symbol;
         readonly Transform transform;
         internal GeometryInstance(GeometryElement symbolGeometry, Transform instanceTransform) { symbol = symbolGeometry; transform = instanceTransform; }
-        public Transform Transform => transform;
-        public GeometryElement GetSymbolGeometry() => symbol;
         public GeometryElement GetInstanceGeometry() => symbol.GetTransformed(transform);
         internal override GeometryObject Transformed(Transform t) => this;
     }

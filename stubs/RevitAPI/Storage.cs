@@ -33,10 +33,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Schema(Guid guid, string name) { GUID = guid; SchemaName = name; }
         public Guid GUID { get; }
         public string SchemaName { get; }
-        public AccessLevel ReadAccessLevel { get; internal set; }
-        public AccessLevel WriteAccessLevel { get; internal set; }
         public Field GetField(string name) => fields.FirstOrDefault(f => f.FieldName == name);
-        public IList<Field> ListFields() => fields.ToList();
         public static Schema Lookup(Guid guid) => registry.TryGetValue(guid, out var s) ? s : null;
 
         /// <summary>A schema built again with the same GUID and fields is the one already registered.</summary>
@@ -54,10 +51,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         readonly Guid guid;
         readonly List<Field> fields = new List<Field>();
         string name = "";
-        AccessLevel read, write;
         public SchemaBuilder(Guid guid) { this.guid = guid; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel level) { read = level; return this; }
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) { write = level; return this; }
+        public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
         public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => Add(new Field(fieldName, fieldType, null));
         public FieldBuilder AddMapField(string fieldName, Type keyType, Type valueType) => Add(new Field(fieldName, valueType, keyType));
@@ -68,7 +64,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
         public Schema Finish()
         {
-            var schema = new Schema(guid, name) { ReadAccessLevel = read, WriteAccessLevel = write };
+            var schema = new Schema(guid, name);
             schema.fields.AddRange(fields);
             return Schema.Register(schema);
         }

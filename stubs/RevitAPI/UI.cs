@@ -30,7 +30,6 @@ namespace Autodesk.Revit.UI
     {
         public UIApplication(Document document) { ActiveUIDocument = new UIDocument(document); }
         public UIDocument ActiveUIDocument { get; }
-        public ApplicationServices.Application Application => ActiveUIDocument.Document.Application;
     }
 
     public class UIDocument
@@ -38,8 +37,7 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
         public Selection.Selection Selection => new Selection.Selection(Document);
-        public View ActiveView => Document.GetElement(new ElementId(Document.activeViewId)) as View;
-        public View ActiveGraphicalView => ActiveView;
+        public View ActiveGraphicalView => Document.GetElement(new ElementId(Document.activeViewId)) as View;
     }
 
     public static class TaskDialog
@@ -57,7 +55,6 @@ namespace Autodesk.Revit.UI
     {
         readonly List<(string tab, RibbonPanel panel)> panels = new List<(string, RibbonPanel)>();
         public List<RibbonPanel> GetRibbonPanels() => panels.Where(p => p.tab == "").Select(p => p.panel).ToList();
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => panels.Where(p => p.tab == tabName).Select(p => p.panel).ToList();
         public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("", panelName);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
@@ -79,7 +76,6 @@ namespace Autodesk.Revit.UI
         readonly List<RibbonItem> items = new List<RibbonItem>();
         internal RibbonPanel(string name) { Name = name; }
         public string Name { get; }
-        public IList<RibbonItem> GetItems() => items.ToList();
         public RibbonItem AddItem(RibbonItemData itemData)
         {
             RibbonItem item = itemData switch
@@ -96,21 +92,13 @@ namespace Autodesk.Revit.UI
     public abstract class RibbonItemData
     {
         object largeImage;
-        protected RibbonItemData(string name, string text) { Name = name; Text = text; }
-        public string Name { get; }
-        public string Text { get; set; }
+        protected RibbonItemData(string name, string text) { }
         public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)largeImage; set => largeImage = value; }
     }
 
     public class PushButtonData : RibbonItemData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
-        {
-            AssemblyName = assemblyName;
-            ClassName = className;
-        }
-        public string AssemblyName { get; }
-        public string ClassName { get; }
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { }
     }
 
     public class PulldownButtonData : RibbonItemData
@@ -121,18 +109,14 @@ namespace Autodesk.Revit.UI
     public abstract class RibbonItem
     {
         object largeImage;
-        protected RibbonItem(RibbonItemData data) { Name = data.Name; ItemText = data.Text; largeImage = data.LargeImage; }
-        public string Name { get; }
-        public string ItemText { get; set; }
+        protected RibbonItem(RibbonItemData data) { }
         public string ToolTip { get; set; }
         public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)largeImage; set => largeImage = value; }
     }
 
     public class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData data) : base(data) { AssemblyName = data.AssemblyName; ClassName = data.ClassName; }
-        public string AssemblyName { get; }
-        public string ClassName { get; }
+        internal PushButton(PushButtonData data) : base(data) { }
     }
 
     public class PulldownButton : RibbonItem
@@ -145,7 +129,6 @@ namespace Autodesk.Revit.UI
             buttons.Add(b);
             return b;
         }
-        public IList<RibbonItem> GetItems() => buttons.Cast<RibbonItem>().ToList();
     }
 
     /// <summary>A ribbon text box; its value is what the user typed.</summary>
@@ -162,7 +145,6 @@ namespace Autodesk.Revit.UI.Selection
         readonly Document doc;
         internal Selection(Document document) { doc = document; }
         public ICollection<ElementId> GetElementIds() => doc.selection.Select(i => new ElementId(i)).ToList();
-        public void SetElementIds(ICollection<ElementId> elementIds) { doc.selection = elementIds.Select(i => i.Value).ToList(); }
     }
 }
 

@@ -23,7 +23,7 @@ public class IsolateTests
     }
 
     static long[] Hidden(Document doc, long view) =>
-        new[] { 10L, 11, 20, 21, 22, 23, 24 }.Where(id => ((View)doc.GetElement(new ElementId(view))).IsElementHidden(new ElementId(id))).ToArray();
+        new[] { 10L, 11, 20, 21, 22, 23, 24 }.Except(new FilteredElementCollector(doc, new ElementId(view)).Select(e => e.Id.Value)).ToArray();
 
     [Fact]
     public void HidesTheRoomsAndAreasOutsideTheZoneOfTheActivePlan()
@@ -33,7 +33,7 @@ public class IsolateTests
         Assert.Equal(Result.Succeeded, result);
         Assert.Contains("3 elements hidden", box);
         Assert.Equal(new long[] { 11, 23, 24 }, Hidden(doc, 3));
-        Assert.Equal(new[] { 10L, 20, 21, 22 }, new FilteredElementCollector(doc, new ElementId(3)).Select(e => e.Id.Value).ToArray());
+        Assert.Contains("hidden=\"11 23 24\"", System.IO.File.ReadAllText(Model.Reopen(doc).PathName));
         Assert.Empty(Hidden(doc, 4));
     }
 
