@@ -94,11 +94,8 @@ public class CalculationTests
     [Fact]
     public void LinkedRoomsCountOnlyWhenTicked()
     {
-        string linked = Model.TempFile();
-        System.IO.File.WriteAllText(linked, "<Model><Element class=\"Level\" id=\"1\" name=\"Plan 1\" />" + Model.Room(2, "A", "BRA-b", 9) + "</Model>");
-        string link = $"<Element class=\"RevitLinkType\" id=\"7\" path=\"{System.IO.Path.GetFileName(linked)}\" /><Element class=\"RevitLinkInstance\" id=\"8\" type=\"7\" />"
-            + $"<Element class=\"RevitLinkType\" id=\"17\" path=\"{System.IO.Path.GetFileName(linked)}\" locallyUnloaded=\"true\" /><Element class=\"RevitLinkInstance\" id=\"18\" type=\"17\" />"
-            + $"<Element class=\"RevitLinkType\" id=\"27\" path=\"{System.IO.Path.GetFileName(linked)}\" status=\"NotFound\" /><Element class=\"RevitLinkInstance\" id=\"28\" type=\"27\" />";
+        string linked = "<Element class=\"Level\" id=\"1\" name=\"Plan 1\" />" + Model.Room(2, "A", "BRA-b", 9);
+        string link = Model.Link(7, linked) + Model.Link(17, linked, "locallyUnloaded=\"true\"") + Model.Link(27, linked, "status=\"NotFound\"");
         string elements = Area(10, "A", 100) + Model.Room(20, "A", "BRA-b", 30) + link;
         Assert.Equal(30, Model.Value(Calculate(elements).doc, 10, BRAb));
         var (doc, output, _) = Calculate(elements, links: true);
@@ -112,21 +109,13 @@ public class CalculationTests
     {
         var (doc, _, _) = Calculate(Area(10, "A", 100) + Model.Room(20, "A", "BRA-b", 30));
         var level2 = doc.GetElement(new ElementId(2));
-        using (var t = new Transaction(doc, "old values"))
-        {
-            t.Start();
-            level2.get_Parameter(new Guid(BRAb)).Set(99.0);
-            level2.get_Parameter(new Guid(BRAi)).Set(99.0);
-            t.Commit();
-        }
+        Model.Edit(doc, () => level2.get_Parameter(new Guid(BRAb)).Set(99.0) && level2.get_Parameter(new Guid(BRAi)).Set(99.0));
         string output = Model.Output(() => new AreaUtilities(new AreaStorageEx { ViewScheduleId = 4 }, doc).Execute());
         Assert.Equal(0, Model.Value(doc, 2, BRAb));
         Assert.Equal(0, Model.Value(doc, 2, BRAi));
         Assert.Equal(100, Model.Value(doc, 1, BRAi));
 
-        string linked = Model.TempFile();
-        System.IO.File.WriteAllText(linked, "<Model><Element class=\"Level\" id=\"1\" name=\"Plan 9\" />" + Model.Room(2, "A", "BRA-b", 9) + "</Model>");
-        output = Calculate(Area(10, "A", 100) + $"<Element class=\"RevitLinkType\" id=\"7\" path=\"{System.IO.Path.GetFileName(linked)}\" /><Element class=\"RevitLinkInstance\" id=\"8\" type=\"7\" />"
+        output = Calculate(Area(10, "A", 100) + Model.Link(7, "<Element class=\"Level\" id=\"1\" name=\"Plan 9\" />" + Model.Room(2, "A", "BRA-b", 9))
             + Model.Room(20, "A", "BRA-b", 30), links: true).output;
         Assert.Contains("Level name mismatch:" + Environment.NewLine + "Plan 9", output);
     }

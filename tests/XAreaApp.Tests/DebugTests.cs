@@ -9,15 +9,6 @@ public class DebugTests
     const string Plan = "<Element class=\"Level\" id=\"1\" name=\"Plan 1\" /><Element class=\"ViewPlan\" id=\"2\" name=\"Plan 1\" level=\"1\" />" +
         "<Element class=\"View3D\" id=\"3\" /><Element class=\"ViewSchedule\" id=\"4\" />";
 
-    static T Edit<T>(Document doc, System.Func<T> change)
-    {
-        using var t = new Transaction(doc, "edit");
-        t.Start();
-        T result = change();
-        t.Commit();
-        return result;
-    }
-
     [Fact]
     public void DrawnElementsAreRecordedAndCleanedUp()
     {
@@ -52,7 +43,7 @@ public class DebugTests
     {
         var doc = Model.Open(Plan);
         var line = XDebugUtils.CreateModelLine(doc, Line.CreateBound(XYZ.Zero, new XYZ(3, 0, 0)), true);
-        Edit(doc, () => doc.Delete(line.Id));
+        Model.Edit(doc, () => doc.Delete(line.Id));
         XDebugUtils.CleanUpDebug(doc);
         Assert.Single(new XDebugStorageEx().Get(doc));
     }
@@ -76,12 +67,12 @@ public class DebugTests
         var vertical = XDebugUtils.CreateModelLine(doc, Line.CreateBound(XYZ.Zero, new XYZ(0, 0, 5)), true);
         Assert.True(vertical.SketchPlane.GetPlane().Normal.IsAlmostEqualTo(-XYZ.BasisX));
 
-        var inCallers = Edit(doc, () => XDebugUtils.CreatePoint(doc, new XYZ(4, 4, 0), "caller_point", false));
+        var inCallers = Model.Edit(doc, () => XDebugUtils.CreatePoint(doc, new XYZ(4, 4, 0), "caller_point", false));
         Assert.Equal("caller_point", inCallers.Symbol.Family.Name);
         string warnings = Model.Output(() =>
         {
             XDebugUtils.CreatePoint(doc, new XYZ(4, 4, 0), "caller_point", true);
-            Edit(doc, () => doc.Create.NewFamilyInstance(new XYZ(4, 4, 0), inCallers.Symbol, Autodesk.Revit.DB.Structure.StructuralType.UnknownFraming));
+            Model.Edit(doc, () => doc.Create.NewFamilyInstance(new XYZ(4, 4, 0), inCallers.Symbol, Autodesk.Revit.DB.Structure.StructuralType.UnknownFraming));
         });
         Assert.Equal(1, warnings.Split('\n').Count(l => l.Contains("identical instances")));
     }

@@ -12,20 +12,11 @@ public class HelperTests
 
     static Parameter P(Document doc, string name) => doc.GetElement(new ElementId(2)).LookupParameter(name);
 
-    static bool Edit(Document doc, System.Func<bool> change)
-    {
-        using var t = new Transaction(doc, "edit");
-        t.Start();
-        bool ok = change();
-        t.Commit();
-        return ok;
-    }
-
     [Fact]
     public void ParametersAreSetAndReadBackByStorageType()
     {
         var doc = Model.Open(Elements);
-        Assert.True(Edit(doc, () => XUtils.SetParameter(P(doc, "Count"), "12")));
+        Assert.True(Model.Edit(doc, () => XUtils.SetParameter(P(doc, "Count"), "12")));
         Assert.True(XUtils.GetParameterValue2(doc, P(doc, "Count"), doc.GetWorksetTable(), out object value));
         Assert.Equal(12, value);
         XUtils.GetParameterValue(doc, P(doc, "Length"), doc.GetWorksetTable(), out value);
@@ -36,19 +27,19 @@ public class HelperTests
     public void ValuesAreConvertedToTheStorageType()
     {
         var doc = Model.Open(Elements);
-        Edit(doc, () => XUtils.SetParameter(P(doc, "Text"), new ElementId(1)));
+        Model.Edit(doc, () => XUtils.SetParameter(P(doc, "Text"), new ElementId(1)));
         Assert.Equal("Plan 1", P(doc, "Text").AsString());
-        Edit(doc, () => XUtils.SetParameter(P(doc, "Text"), 3.2808398950131235));
+        Model.Edit(doc, () => XUtils.SetParameter(P(doc, "Text"), 3.2808398950131235));
         Assert.Equal("1000", P(doc, "Text").AsString());
-        Edit(doc, () => XUtils.SetParameter(P(doc, "Length"), "2.5"));
+        Model.Edit(doc, () => XUtils.SetParameter(P(doc, "Length"), "2.5"));
         Assert.Equal(2.5, P(doc, "Length").AsDouble());
-        Assert.False(Edit(doc, () => XUtils.SetParameter(P(doc, "Count"), "many")));
-        Assert.False(Edit(doc, () => XUtils.SetParameter(P(doc, "Host"), new ElementId(-5))));
-        Assert.False(Edit(doc, () => XUtils.SetElementIdParameter(ElementId.InvalidElementId, P(doc, "Host"))));
+        Assert.False(Model.Edit(doc, () => XUtils.SetParameter(P(doc, "Count"), "many")));
+        Assert.False(Model.Edit(doc, () => XUtils.SetParameter(P(doc, "Host"), new ElementId(-5))));
+        Assert.False(Model.Edit(doc, () => XUtils.SetElementIdParameter(ElementId.InvalidElementId, P(doc, "Host"))));
         Assert.Equal(1, P(doc, "Host").AsElementId().Value);
         var shared = Model.Open(Elements, "workshared=\"true\"");
-        Assert.False(Edit(shared, () => XUtils.SetStringParameter("x", P(shared, "Text"), true)));
-        Assert.True(Edit(shared, () => XUtils.SetStringParameter("x", P(shared, "Text"))));
+        Assert.False(Model.Edit(shared, () => XUtils.SetStringParameter("x", P(shared, "Text"), true)));
+        Assert.True(Model.Edit(shared, () => XUtils.SetStringParameter("x", P(shared, "Text"))));
 
         XUtils.GetParameterValue(doc, P(doc, "Host"), doc.GetWorksetTable(), out object value);
         Assert.Equal("Plan 1", value);
@@ -63,9 +54,9 @@ public class HelperTests
     public void ResetsClearEachStorageTypeButIds()
     {
         var doc = Model.Open(Elements);
-        Assert.True(Edit(doc, () => XUtils.ReSetParameter(P(doc, "Text")) & XUtils.ReSetParameter(P(doc, "Count")) & XUtils.ReSetParameter(P(doc, "Length"))));
-        Assert.False(Edit(doc, () => XUtils.ReSetParameter(P(doc, "Host"))));
-        Assert.True(Edit(doc, () => XUtils.ReSetParameter(P(doc, "Text"), "new")));
+        Assert.True(Model.Edit(doc, () => XUtils.ReSetParameter(P(doc, "Text")) & XUtils.ReSetParameter(P(doc, "Count")) & XUtils.ReSetParameter(P(doc, "Length"))));
+        Assert.False(Model.Edit(doc, () => XUtils.ReSetParameter(P(doc, "Host"))));
+        Assert.True(Model.Edit(doc, () => XUtils.ReSetParameter(P(doc, "Text"), "new")));
         Assert.Equal("new", P(doc, "Text").AsString());
         Assert.Equal(0, P(doc, "Count").AsInteger());
         Assert.False(XUtils.GetParameterValue2(doc, P(doc, "Length"), doc.GetWorksetTable(), out _));
@@ -93,12 +84,7 @@ public class HelperTests
     [Fact]
     public void OnlyLoadedLinksAreListed()
     {
-        string linked = Model.TempFile();
-        System.IO.File.WriteAllText(linked, "<Model />");
-        string file = System.IO.Path.GetFileName(linked);
-        var doc = Model.Open($"<Element class=\"RevitLinkType\" id=\"1\" path=\"{file}\" /><Element class=\"RevitLinkInstance\" id=\"2\" type=\"1\" />" +
-            $"<Element class=\"RevitLinkType\" id=\"3\" path=\"{file}\" locallyUnloaded=\"true\" /><Element class=\"RevitLinkInstance\" id=\"4\" type=\"3\" />" +
-            $"<Element class=\"RevitLinkType\" id=\"5\" path=\"{file}\" status=\"Unloaded\" /><Element class=\"RevitLinkInstance\" id=\"6\" type=\"5\" />" +
+        var doc = Model.Open(Model.Link(1, "") + Model.Link(3, "", "locallyUnloaded=\"true\"") + Model.Link(5, "", "status=\"Unloaded\"") +
             "<Element class=\"RevitLinkType\" id=\"7\" path=\"missing.xml\" /><Element class=\"RevitLinkInstance\" id=\"8\" type=\"7\" />");
         Assert.Equal(new long[] { 2 }, XUtils.GetRVTLinkedInstances(doc).Select(l => l.Id.Value));
     }

@@ -42,6 +42,25 @@ static class Model
         $"<Element class=\"Room\" id=\"{id}\" level=\"1\" area=\"{area}\" loc=\"0 0 0\" {extra}><P n=\"ZoneName\" g=\"{ZoneName}\" s=\"spec:string.text\" v=\"{zone}\" />" +
         $"<P n=\"ZoneCategory\" g=\"{ZoneCategory}\" s=\"spec:string.text\" v=\"{category}\" /></Element>";
 
+    /// <summary>Link type and instance lines naming a linked model file made of the given element lines.</summary>
+    public static string Link(int id, string elements, string typeAttributes = "")
+    {
+        string path = TempFile();
+        File.WriteAllText(path, "<Model>" + elements + "</Model>");
+        return $"<Element class=\"RevitLinkType\" id=\"{id}\" path=\"{Path.GetFileName(path)}\" {typeAttributes} /><Element class=\"RevitLinkInstance\" id=\"{id + 1}\" type=\"{id}\" />";
+    }
+
+    public static T Edit<T>(Document doc, Func<T> change)
+    {
+        using var t = new Transaction(doc, "edit");
+        t.Start();
+        T result = change();
+        t.Commit();
+        return result;
+    }
+
+    public static void Edit(Document doc, Action change) => Edit(doc, () => { change(); return true; });
+
     public static ExternalCommandData CommandData(Document doc) => new ExternalCommandData(new UIApplication(doc));
 
     /// <summary>Runs the action and returns what it wrote to standard output.</summary>

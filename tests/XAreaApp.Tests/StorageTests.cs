@@ -11,20 +11,12 @@ public class StorageTests
         public string Text { get; set; }
     }
 
-    static void Edit(Document doc, Action action)
-    {
-        using var t = new Transaction(doc, "edit");
-        t.Start();
-        action();
-        t.Commit();
-    }
-
     [Fact]
     public void ObjectsWrittenToStorageReadBackAfterTheModelIsOpenedAgain()
     {
         var doc = Model.Open("<Element class=\"Level\" id=\"1\" />");
         string guid = Guid.NewGuid().ToString();
-        Edit(doc, () =>
+        Model.Edit(doc, () =>
         {
             XStorageUtil.WriteMapFieldToStorage("Notes", guid, "notes", new ElementId(1), new Note { Text = "level" }, doc);
             XStorageUtil.WriteStringFieldToStorage("Single", Guid.NewGuid().ToString(), "single", new Note { Text = "one" }, doc);
@@ -39,7 +31,7 @@ public class StorageTests
     {
         var doc = Model.Open("");
         string guid = Guid.NewGuid().ToString();
-        Edit(doc, () =>
+        Model.Edit(doc, () =>
         {
             XStorageUtil.WriteMapFieldToStorage("Notes", guid, "notes", "a", new Note { Text = "1" }, doc);
             XStorageUtil.WriteMapFieldToStorage("Notes", guid, "notes", "a", new Note { Text = "2" }, doc);
@@ -50,7 +42,7 @@ public class StorageTests
         Assert.Equal("2", XStorageUtil.ReadDataFromDataMapStringStorage_<Note>("Notes", guid, "notes", "a", doc, false).Text);
 
         bool renamed = true, deleted = true, renamedAgain = false, deletedAgain = false;
-        Edit(doc, () =>
+        Model.Edit(doc, () =>
         {
             renamed = XStorageUtil.RenameDataMapFieldKey(doc, guid, "notes", "a", "b");
             deleted = XStorageUtil.DeleteDataMapFieldKey(doc, guid, "notes", "c");
@@ -62,7 +54,7 @@ public class StorageTests
         Assert.True(renamedAgain && deletedAgain);
         Assert.Equal(new[] { "c" }, XStorageUtil.ReadDataFromDataMapStringStorage_("Notes", guid, "notes", doc, true).Keys);
 
-        Edit(doc, () => XStorageUtil.WriteMapFieldToStorage("Dictionary", guid = Guid.NewGuid().ToString(), "dict", new Dictionary<string, string> { ["k"] = "v" }, doc));
+        Model.Edit(doc, () => XStorageUtil.WriteMapFieldToStorage("Dictionary", guid = Guid.NewGuid().ToString(), "dict", new Dictionary<string, string> { ["k"] = "v" }, doc));
         Assert.Equal("v", XStorageUtil.ReadDataDictionary_("Dictionary", guid, "dict", doc, false)["k"]);
     }
 
@@ -76,7 +68,7 @@ public class StorageTests
         Assert.Empty(XStorageUtil.ReadDataDictionary_("Notes", guid, "notes", doc, false));
         Assert.Empty(XStorageUtil.GetDataMapFieldFromElement(doc, "notes", guid));
 
-        Edit(doc, () =>
+        Model.Edit(doc, () =>
         {
             XStorageUtil.WriteStringFieldToStorage("A", guid, "same", new Note { Text = "a" }, doc);
             XStorageUtil.WriteStringFieldToStorage("B", other, "same", new Note { Text = "b" }, doc);
@@ -87,7 +79,7 @@ public class StorageTests
 
         var storage = XStorageUtil.GetDataStorage(guid, "same", doc);
         bool deleted = false;
-        Edit(doc, () => deleted = XStorageUtil.DeleteDataFromElement(storage, guid));
+        Model.Edit(doc, () => deleted = XStorageUtil.DeleteDataFromElement(storage, guid));
         Assert.True(deleted);
         Assert.Null(XStorageUtil.GetDataStorage(guid, "same", doc));
     }

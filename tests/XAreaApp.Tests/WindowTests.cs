@@ -70,3 +70,17 @@ public class WindowTests
         Assert.True(dialog2.IsClosed());
     }
 }
+
+public class StartupTests
+{
+    [Fact]
+    public void TheManifestNamesTheAppAndItsIconsAreEmbedded()
+    {
+        var assembly = typeof(XAreaApp.CmdAreaCalculation).Assembly;
+        foreach (var icon in new[] { "XAreaApp.Icons.SyncRoomArea.png", "XAreaApp.Icons.isolate_area.jpg" })
+            Assert.NotNull(assembly.GetManifestResourceStream(icon));
+        var manifest = System.Xml.Linq.XDocument.Load("XAreaApp.addin").Root.Element("AddIn");
+        Assert.Equal("XAreaApp.dll", (string)manifest.Element("Assembly"));
+        Assert.NotNull(assembly.GetType((string)manifest.Element("FullClassName")));
+    }
+}
