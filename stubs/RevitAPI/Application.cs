@@ -91,14 +91,14 @@ namespace Autodesk.Revit.DB
         internal Definitions(DefinitionGroup definitionGroup) { group = definitionGroup; }
         List<Definition> Read() => File.ReadAllLines(group.file.Filename).Select(l => l.Split('\t'))
             .Where(f => f[0] == "PARAM" && f[4] == group.id.ToString())
-            .Select(f => (Definition)new ExternalDefinition(f[2], new ForgeTypeId(f[3]), new Guid(f[1])) { Description = f[5], Visible = f[6] == "1" }).ToList();
+            .Select(f => (Definition)new ExternalDefinition(f[2], new ForgeTypeId(f[3]), new Guid(f[1]))).ToList();
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
             if (Read().Any(d => d.Name == options.Name)) throw new ArgumentException("The parameter already exists in the group.");
             var guid = options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID;
             File.AppendAllText(group.file.Filename, string.Join("\t", "PARAM", guid, options.Name, options.Type.TypeId, group.id,
                 options.Description.Replace('\t', ' ').Replace('\n', ' '), options.Visible ? "1" : "0") + Environment.NewLine);
-            return new ExternalDefinition(options.Name, options.Type, guid) { Description = options.Description, Visible = options.Visible };
+            return new ExternalDefinition(options.Name, options.Type, guid);
         }
     }
 

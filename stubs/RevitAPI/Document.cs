@@ -185,7 +185,7 @@ namespace Autodesk.Revit.DB
             return fieldCache[type] = list.ToArray();
         }
 
-        static object CopyValue(object v) => v is ICollection && !(v is Array) ? Activator.CreateInstance(v.GetType(), v) : v;
+        static object CopyValue(object v) => (v is ICollection || v is ISet<long>) && !(v is Array) ? Activator.CreateInstance(v.GetType(), v) : v;
 
         internal object TakeSnapshot()
         {

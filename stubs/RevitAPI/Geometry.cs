@@ -74,16 +74,9 @@ namespace Autodesk.Revit.DB
     {
         public XYZ Origin { get; private set; }
         public XYZ Normal { get; private set; }
-        public XYZ XVec { get; private set; }
-        public XYZ YVec { get; private set; }
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
-        {
-            var n = normal.Normalize();
-            var x = (Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX).CrossProduct(n).Normalize();
-            return new Plane { Origin = origin, Normal = n, XVec = x, YVec = n.CrossProduct(x) };
-        }
+        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane { Origin = origin, Normal = normal.Normalize() };
         public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) =>
-            new Plane { Origin = origin, XVec = basisX.Normalize(), YVec = basisY.Normalize(), Normal = basisX.CrossProduct(basisY).Normalize() };
+            new Plane { Origin = origin, Normal = basisX.CrossProduct(basisY).Normalize() };
     }
 
     public class BoundingBoxXYZ
@@ -211,6 +204,8 @@ namespace Autodesk.Revit.DB
             return center + xAxis * (radius * Math.Cos(t)) + yAxis * (radius * Math.Sin(t));
         }
         public override double Length => radius * Math.Abs(end - start);
+        /// <summary>The area between the arc and its chord, r²/2·(θ − sin θ), along the side the arc turns to.</summary>
+        internal XYZ SegmentVector() => xAxis.CrossProduct(yAxis) * (radius * radius / 2 * (end - start - Math.Sin(end - start)));
         internal override Curve Map(Func<XYZ, XYZ> f)
         {
             XYZ c = f(center);
@@ -266,13 +261,14 @@ namespace Autodesk.Revit.DB
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        /// <summary>Newell's vector: its length is the enclosed area, its direction the normal.</summary>
+        /// <summary>Newell's vector: its length is the enclosed area, its direction the normal. An arc
+        /// counts exactly, as its chord plus its circular segment.</summary>
         internal XYZ AreaVector()
         {
-            var p = Points();
+            var p = curves.SelectMany(c => c is Arc ? new[] { c.GetEndPoint(0) } : c.Tessellate().Take(c.Tessellate().Count - 1)).ToList();
             var sum = XYZ.Zero;
             for (int i = 0; i < p.Count; i++) sum += p[i].CrossProduct(p[(i + 1) % p.Count]);
-            return sum / 2;
+            return curves.OfType<Arc>().Aggregate(sum / 2, (s, arc) => s + arc.SegmentVector());
         }
     }
 

@@ -104,6 +104,8 @@ public class HelperTests
         var schedule = (ViewSchedule)doc.GetElement(new ElementId(5));
         Assert.Equal("Count", XUtils.GetScheduleBrowserParameter(schedule).Name);
         Assert.Equal(new[] { "Folder" }, XUtils.GetScheduleBrowserParameters(schedule).Select(d => d.Name));
+        Assert.True(Model.Edit(doc, () => XUtils.SetBrowserSortParameter(schedule, XUtils.GetScheduleBrowserParameters(schedule)[0], "Plans")));
+        Assert.Equal("Plans", schedule.LookupParameter("Folder").AsString());
         Assert.Equal("A_B_1_", XUtils.ReplaceIllegalCharacters("A:B[1]"));
     }
 

@@ -68,7 +68,7 @@ public class IsolateTests
     {
         var doc = Sample("6", "3 4");
         string text = System.IO.File.ReadAllText(doc.PathName).Replace("<Element class=\"Room\" id=\"24\"", "<Element class=\"Room\" id=\"25\" level=\"1\" area=\"5\" loc=\"1 1 0\" /><Element class=\"Room\" id=\"24\"")
-            .Replace("shows=\"10 11 20 21 22 23 24\"", "shows=\"10 11 20 21 22 23 24 25\"").Replace("id=\"4\" name=\"Arealplan H0102\" level=\"1\" viewType=\"AreaPlan\" shows=\"10 11 20 21 22 23 24 25\"", "id=\"4\" name=\"Arealplan H0102\" level=\"1\" viewType=\"AreaPlan\" shows=\"10 11 20 21 22 23 24\"");
+            .Replace("id=\"4\" name=\"Arealplan H0102\" level=\"1\" viewType=\"AreaPlan\" shows=\"10 11 20 21 22 23 24\"", "id=\"4\" name=\"Arealplan H0102\" level=\"1\" viewType=\"AreaPlan\" shows=\"10 11 20 21 22 23 24 25\"");
         System.IO.File.WriteAllText(doc.PathName, text);
         doc = new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(doc.PathName);
         var (result, output, _) = Isolate(doc);
