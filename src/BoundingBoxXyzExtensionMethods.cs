@@ -92,7 +92,7 @@ namespace XAreaApp
 
     public static XYZ Center(this Face pf)
     {
-      UV uv = (pf.GetBoundingBox().Max - pf.GetBoundingBox().Min) / 2.0;
+      UV uv = pf.GetBoundingBox().Min + (pf.GetBoundingBox().Max - pf.GetBoundingBox().Min) / 2.0;
       return pf.Evaluate(uv);
     }
 
@@ -117,14 +117,14 @@ namespace XAreaApp
     }
 
     /// <summary>
-    /// Math.Abs keeps the result non-negative and the same when the two boxes are swapped.
+    /// Math.Max keeps the result non-negative: boxes that do not overlap give 0.
     /// </summary>
     public static double IntersectingVolume(XYZ min_a, XYZ max_a, XYZ min_B, XYZ max_B)
     {
       double S = IntersectingArea(min_a, max_a, min_B, max_B);
-      double D1 = min_a.Z - min_B.Z;
-      double D2 = max_a.Z - max_B.Z;
-      double D = Math.Abs(D1 - D2);
+      double D1 = Math.Max(min_a.Z, min_B.Z);
+      double D2 = Math.Min(max_a.Z, max_B.Z);
+      double D = Math.Max(0, D2 - D1);
       return S * D;
     }
 
@@ -133,25 +133,25 @@ namespace XAreaApp
     /// </summary>
     public static double IntersectingArea(XYZ min_a, XYZ max_a, XYZ min_B, XYZ max_B)
     {
-      double A1 = min_a.X - min_B.X;
-      double A2 = max_a.X - max_B.X;
-      double A = Math.Abs(A1 - A2);
-      double B1 = min_a.Y - min_B.Y;
-      double B2 = max_a.Y - max_B.Y;
-      double B = Math.Abs(B1 - B2);
+      double A1 = Math.Max(min_a.X, min_B.X);
+      double A2 = Math.Min(max_a.X, max_B.X);
+      double A = Math.Max(0, A2 - A1);
+      double B1 = Math.Max(min_a.Y, min_B.Y);
+      double B2 = Math.Min(max_a.Y, max_B.Y);
+      double B = Math.Max(0, B2 - B1);
 
       return A * B;
     }
 
     public static BoundingBoxXYZ IntersectingBoundingBox(this BoundingBoxXYZ bb1, BoundingBoxXYZ bb2)
     {
-      double MinX = bb2.Min.X - bb1.Min.X;
-      double MinY = bb2.Min.Y - bb1.Min.Y;
-      double MinZ = bb2.Min.Z - bb1.Min.Z;
+      double MinX = Math.Max(bb2.Min.X, bb1.Min.X);
+      double MinY = Math.Max(bb2.Min.Y, bb1.Min.Y);
+      double MinZ = Math.Max(bb2.Min.Z, bb1.Min.Z);
 
-      double MaxX = bb2.Max.X - bb1.Max.X;
-      double MaxY = bb2.Max.Y - bb1.Max.Y;
-      double MaxZ = bb2.Max.Z - bb1.Max.Z;
+      double MaxX = Math.Min(bb2.Max.X, bb1.Max.X);
+      double MaxY = Math.Min(bb2.Max.Y, bb1.Max.Y);
+      double MaxZ = Math.Min(bb2.Max.Z, bb1.Max.Z);
 
       BoundingBoxXYZ res1 = new BoundingBoxXYZ();
       res1.Min = new XYZ(MinX, MinY, MinZ);

@@ -59,6 +59,21 @@ public class GeometryTests
     }
 
     [Fact]
+    public void BoxesIntersectInTheirOverlap()
+    {
+        var a = new BoundingBoxXYZ { Min = new XYZ(1, 1, 1), Max = new XYZ(5, 5, 5) };
+        var b = new BoundingBoxXYZ { Min = new XYZ(3, 2, 2), Max = new XYZ(7, 4, 6) };
+        Near(4, a.IntersectingArea(b));
+        Near(12, a.IntersectingVolume(new Outline(b.Min, b.Max)));
+        var overlap = a.IntersectingBoundingBox(b);
+        Near(new XYZ(3, 2, 2), overlap.Min);
+        Near(new XYZ(5, 4, 5), overlap.Max);
+        var apart = new BoundingBoxXYZ { Min = new XYZ(6, 6, 0), Max = new XYZ(8, 8, 1) };
+        Near(0, a.IntersectingArea(apart));
+        Near(0, a.IntersectingVolume(apart));
+    }
+
+    [Fact]
     public void LoopsGiveTheirPointsCentreAndArea()
     {
         var doc = Model.Open("<Element class=\"FilledRegion\" id=\"1\" boundary=\"0 0 0, 6 0 0, 6 2 0, 0 2 0\" />" +
@@ -78,15 +93,15 @@ public class GeometryTests
     [Fact]
     public void SolidsGiveTheirBottomFace()
     {
-        var doc = Model.Open("<Element class=\"FamilyInstance\" id=\"1\" box=\"1 1 2, 4 3 7\" /><Element class=\"Element\" id=\"2\" box=\"0 0 0, 1 1 1\" />");
+        var doc = Model.Open("<Element class=\"FamilyInstance\" id=\"1\" box=\"2 3 1, 5 7 3.5\" /><Element class=\"Element\" id=\"2\" box=\"0 0 0, 1 1 1\" />");
         var solids = XUtils.GetElementSolids(doc.GetElement(new ElementId(1)).get_Geometry(new Options()));
         Assert.Single(solids);
         Near(30, solids[0].Volume);
         var bottom = XUtils.GetBottomFace(solids[0]);
         Near(-XYZ.BasisZ, bottom.FaceNormal);
-        Near(6, bottom.Area);
-        Assert.All(bottom.GetEdgesAsCurveLoops()[0].ToPoints(), p => Near(2, p.Z));
-        Near(bottom.Evaluate(new UV(1.5, 1)), bottom.Center());
+        Near(12, bottom.Area);
+        Assert.All(bottom.GetEdgesAsCurveLoops()[0].ToPoints(), p => Near(1, p.Z));
+        Near(new XYZ(3.5, 5, 1), bottom.Center());
         Assert.True(XUtils.IsHorizontal(bottom));
         Assert.True(XUtils.GetCurveLoop(null, doc.GetElement(new ElementId(2)), new Options(), out CurveLoop loop));
         Near(1, loop.Area());
