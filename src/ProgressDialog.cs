@@ -276,11 +276,11 @@ namespace XAreaApp {
           bool cancellingEnabled) {
 
             this.Text = caption;
-            // Value is set before Minimum and Maximum. The ProgressBar throws if value lies
+            // Minimum and Maximum are set before Value. The ProgressBar throws if value lies
             // outside the range it has at that moment, which at first is the designer default.
-            progressBar.Value = value;
             progressBar.Minimum = min;
             progressBar.Maximum = max;
+            progressBar.Value = value;
             _addCounterText = addCounterText;
 
             if ( progressText != null )

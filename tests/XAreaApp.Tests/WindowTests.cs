@@ -27,11 +27,22 @@ public class WindowTests
 
     static T OnForm<T>(ProgressDialog dialog, System.Func<T> read) => (T)dialog.Invoke(read);
 
+    /// <summary>RunDialog returns as soon as the handle exists. Under Mono the dialog's thread claims it a
+    /// moment later, and until then Invoke runs on the caller, where Close only posts WM_CLOSE and the
+    /// Dispose after it can drop it; by Shown the dialog's thread has claimed it.</summary>
+    static void Run(ProgressDialog dialog)
+    {
+        dialog.RunDialog();
+        SpinWait.SpinUntil(dialog.IsShown, 5000);
+    }
+
     [Fact]
     public void ProgressDialogRunsOnItsOwnThread()
     {
+        var big = new ProgressDialog("Big", "Item ", 150, 100, 200, true, false);
+        Assert.Equal((150, 100, 200), (big.ProgressValue, big.ProgressMin, big.ProgressMax));
         var dialog = new ProgressDialog("Areas", "Rooms ", 0, 0, 5, true, false);
-        dialog.RunDialog();
+        Run(dialog);
         dialog.ProgressMax = 10;
         dialog.ProgressIncrement(3, true);
         dialog.TitleText = "Counting";
@@ -49,7 +60,7 @@ public class WindowTests
     public void CancelIsRequestedFirstAndClosesSecond()
     {
         var dialog = new ProgressDialog("Areas", "Rooms ", 0, 0, 10, false, true) { CancellingText = "Stopping" };
-        dialog.RunDialog();
+        Run(dialog);
         dialog.Invoke(new MethodInvoker(dialog.Close));
         SpinWait.SpinUntil(() => dialog.CancelPending, 5000);
         Assert.True(dialog.CancelPending);
@@ -59,7 +70,7 @@ public class WindowTests
         Assert.True(dialog.IsClosed());
 
         var dialog2 = new ProgressDialog("Areas", "Rooms ", 0, 0, 10, false, true) { CancellingText = "Stopping" };
-        dialog2.RunDialog();
+        Run(dialog2);
         var cancel = Model.Control<Button>(dialog2, "btnCancel");
         dialog2.Invoke(new MethodInvoker(cancel.PerformClick));
         Assert.True(dialog2.CancelPending);
