@@ -1209,10 +1209,6 @@ namespace XAreaApp
             }
             return ds;
         }
-        /// <summary>
-        /// Each shape was already recorded inside the single-solid overload, so its id is recorded
-        /// a second time here.
-        /// </summary>
         public static List<DirectShape> CreateDirectShapeFromSolid(Document doc, List<Solid> solids,
          bool useTransaction = false, string commentValue = "",
          BuiltInCategory bic = BuiltInCategory.OST_GenericModel)
@@ -1223,7 +1219,6 @@ namespace XAreaApp
                 var ds = CreateDirectShapeFromSolid(doc, solid, useTransaction, commentValue, bic);
                 if (ds != null)
                 {
-                    storage.Set(doc, ds.UniqueId);
                     directShapes.Add(ds);
                 }
             }
@@ -1239,8 +1234,7 @@ namespace XAreaApp
             try
             {
                 var s = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, height);
-                var ds = XDebugUtils.CreateDirectShapeFromSolid(doc, s, useTransaction, commentValue, bic);
-                ds.Name = "DEBUG";
+                var ds = XDebugUtils.CreateDirectShapeFromSolid(doc, s, useTransaction, commentValue, bic, "DEBUG");
                 if (ds != null)
                 {
                     

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using SolbeVio.Utilities;
@@ -36,6 +37,23 @@ public class DebugTests
         Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(ReferencePoint)));
         Assert.Empty(new XDebugStorageEx().Get(doc));
         Assert.NotNull(doc.GetElement(new ElementId(2)));
+    }
+
+    [Fact]
+    public void ShapesFromALoopOrSolidsAreRecordedOnce()
+    {
+        var doc = Model.Open(Plan);
+        XYZ a = XYZ.Zero, b = new XYZ(2, 0, 0), c = new XYZ(2, 2, 0), d = new XYZ(0, 2, 0);
+        var square = CurveLoop.Create(new List<Curve> { Line.CreateBound(a, b), Line.CreateBound(b, c), Line.CreateBound(c, d), Line.CreateBound(d, a) });
+        Assert.True(XDebugUtils.CreateDirectShapeFromSolid(doc, square, 1, true));
+        var solid = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { square }, XYZ.BasisZ, 3);
+        Assert.Equal(2, XDebugUtils.CreateDirectShapeFromSolid(doc, new List<Solid> { solid, solid }, true).Count);
+        var shapes = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).ToList();
+        Assert.Equal("DEBUG", shapes[0].Name);
+        Assert.Equal(shapes.Select(e => e.UniqueId), new XDebugStorageEx().Get(doc));
+
+        XDebugUtils.CleanUpDebug(doc);
+        Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)));
     }
 
     [Fact]
