@@ -182,7 +182,7 @@ namespace XAreaApp {
                 Parameter param = sa.get_Parameter( BuiltInParameter.ROOM_NUMBER );
                 if ( param == null ) continue;
                 string zoneName = param.AsString();
-                if ( view.Name.EndsWith( zoneName ) ) {
+                if ( zoneName != null && view.Name.EndsWith( zoneName ) ) {
                     area = (Autodesk.Revit.DB.Area)sa;
                     return true;
                 }

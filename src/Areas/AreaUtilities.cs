@@ -168,6 +168,10 @@ public class AreaUtilities
                 var roomsInZone = GetRoomsInZone(allRooms, area);
                 if (roomsInZone.Count == 0)
                 {
+                    // A zone that lost all its rooms is reset, so it keeps no total from an earlier run.
+                    SetDoubleParameter(0, area.get_Parameter(AreaParameterUtil.GuidBRAe));
+                    SetDoubleParameter(0, area.get_Parameter(AreaParameterUtil.GuidBRAb));
+                    SetDoubleParameter(0, area.get_Parameter(AreaParameterUtil.GuidOpenArea));
                     continue;
                 }
 
@@ -227,24 +231,26 @@ public class AreaUtilities
             foreach (var group in groupedContainers)
             {
                 var area = group.Sum(t => t.Area);
+                residentTotal += area;
                 var lev = allLevels.Where(t => t.Name == group.Key).FirstOrDefault();
                 if (lev != null)
                 {
                     if (!XUtils.ElementIsAvailable(lev, out var reason))
                     {
                         missingNames.Add(reason);
+                        idsLevel.Add(lev.Id);
                         continue;
                     }
 
                     SetDoubleParameter(area, lev.get_Parameter(AreaParameterUtil.GuidBRAb));
-                    residentTotal += area;
                     idsLevel.Add(lev.Id);
                 }
                 else unusedLevels.Add(group.Key);
             }
 
-            // Every building storey that got no value above is reset to zero, so a level that lost
-            // all its rooms does not keep a stale total from an earlier run.
+            // Every building storey that got no value above, and was not skipped as locked, is reset
+            // to zero, so a level that lost all its rooms does not keep a stale total from an
+            // earlier run.
             var exceptIds = allLevels.Select(t => t.Id).Except(idsLevel);
             foreach (var id in exceptIds)
             {
@@ -342,9 +348,8 @@ public class AreaUtilities
     internal bool InValidRegions(Document doc, List<FilledRegion> regions)
     {
         if (regions.Count == 0) return false;
-        // Each region is listed once, so two regions in one view also count as two views on that
-        // level and make this return true.
-        var views = regions.Select(t => Doc.GetElement(t.OwnerViewId))
+        // Each view is listed once, so two regions in one view count as one view on that level.
+        var views = regions.Select(t => t.OwnerViewId).Distinct().Select(t => Doc.GetElement(t))
             .Cast<View>().Where(s => s.ViewType == ViewType.AreaPlan || s.ViewType == ViewType.FloorPlan);
         return views.GroupBy(t => t.LevelId).Any(t => t.Count() > 1);
     }

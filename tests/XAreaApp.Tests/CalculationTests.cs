@@ -63,9 +63,9 @@ public class CalculationTests
     static string Area(int id, string name, double area, string extra = "") =>
         $"<Element class=\"Area\" id=\"{id}\" name=\"{name}\" level=\"1\" area=\"{area}\" loc=\"0 0 0\" {extra} />";
 
-    static (Document doc, string output, bool ok) Calculate(string elements, bool links = false, string root = "activeView=\"-1\"")
+    static (Document doc, string output, bool ok) Calculate(string elements, bool links = false, string root = "activeView=\"-1\"", string head = Head)
     {
-        var doc = Model.Open(Head + elements, root);
+        var doc = Model.Open(head + elements, root);
         new AreaParameterUtil().InitShared(doc);
         bool ok = false;
         string output = Model.Output(() => ok = new AreaUtilities(new AreaStorageEx { ViewScheduleId = 4, IncludeLinks = links }, doc).Execute());
@@ -114,6 +114,9 @@ public class CalculationTests
         Assert.Equal(0, Model.Value(doc, 2, BRAb));
         Assert.Equal(0, Model.Value(doc, 2, BRAi));
         Assert.Equal(100, Model.Value(doc, 1, BRAi));
+        Model.Edit(doc, () => doc.GetElement(new ElementId(20)).get_Parameter(new Guid(Model.ZoneName)).Set("B"));
+        new AreaUtilities(new AreaStorageEx { ViewScheduleId = 4 }, doc).Execute();
+        Assert.Equal(0, Model.Value(doc, 10, BRAb));
 
         output = Calculate(Area(10, "A", 100) + Model.Link(7, "<Element class=\"Level\" id=\"1\" name=\"Plan 9\" />" + Model.Room(2, "A", "BRA-b", 9))
             + Model.Room(20, "A", "BRA-b", 30), links: true).output;
@@ -129,6 +132,11 @@ public class CalculationTests
         Assert.Equal(0, Model.Value(doc, 11, BRAb));
         Assert.Equal(10, Model.Value(doc, 12, BRAb));
         Assert.Contains("kari needs to save to central", output);
+
+        (doc, _, _) = Calculate(Area(12, "C", 100) + Model.Room(22, "C", "BRA-b", 10).Replace("level=\"1\"", "level=\"2\""),
+            root: "activeView=\"-1\" workshared=\"true\"", head: Head.Replace("name=\"Plan 2\"", "name=\"Plan 2\" owner=\"kari\""));
+        Assert.False(doc.GetElement(new ElementId(2)).get_Parameter(new Guid(BRAb)).HasValue);
+        Assert.Equal(110, Model.Value(doc, 3, BRAs));
     }
 
     [Fact]

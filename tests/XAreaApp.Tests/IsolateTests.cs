@@ -61,6 +61,14 @@ public class IsolateTests
         var (result, _, box) = Isolate(doc);
         Assert.Equal(Result.Succeeded, result);
         Assert.Contains("0 elements hidden", box);
+
+        doc = Sample("3", "");
+        System.IO.File.WriteAllText(doc.PathName, System.IO.File.ReadAllText(doc.PathName).Replace("<Element class=\"Area\" id=\"10\"",
+            "<Element class=\"Area\" id=\"8\" level=\"1\" area=\"40\" loc=\"30 30 0\" /><Element class=\"Area\" id=\"10\"").Replace("shows=\"10 11", "shows=\"8 10 11"));
+        doc = new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(doc.PathName);
+        (result, _, box) = Isolate(doc);
+        Assert.Contains("4 elements hidden", box);
+        Assert.Equal(new long[] { 11, 23, 24 }, Hidden(doc, 3));
     }
 
     [Fact]
