@@ -9,8 +9,8 @@ namespace XAreaApp {
         #region "Variables"
 
         /// <summary>
-        /// Static, so the setters below always act on the most recently constructed dialog, even
-        /// when called through another instance.
+        /// Static, so the setters below, but for CancelPending, always act on the most recently
+        /// constructed dialog, even when called through another instance.
         /// </summary>
         static ProgressDialog _formRef;
         private bool _addCounterText = false;
@@ -50,11 +50,10 @@ namespace XAreaApp {
 
             set {
                 try {
-                    // The pending flag is written on the static instance, while the getter reads
-                    // this instance's own field.
-                    if ( _formRef.IsDisposed )
+                    // The pending flag is written on this instance, the one the getter reads.
+                    if ( IsDisposed )
                         return;
-                    _formRef._CancelPending = value;
+                    _CancelPending = value;
                 } catch ( System.Exception ) {
                     throw;
                 }

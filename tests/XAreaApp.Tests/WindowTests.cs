@@ -61,9 +61,11 @@ public class WindowTests
     {
         var dialog = new ProgressDialog("Areas", "Rooms ", 0, 0, 10, false, true) { CancellingText = "Stopping" };
         Run(dialog);
+        var later = new ProgressDialog("Later", "", 0, 0, 10, false, true);
         dialog.Invoke(new MethodInvoker(dialog.Close));
         SpinWait.SpinUntil(() => dialog.CancelPending, 5000);
         Assert.True(dialog.CancelPending);
+        Assert.False(later.CancelPending);
         Assert.False(dialog.IsClosed());
         dialog.Invoke(new MethodInvoker(dialog.Close));
         SpinWait.SpinUntil(dialog.IsClosed, 5000);
