@@ -25,7 +25,7 @@ namespace XAreaApp.Areas
 
         public static AreaStorageEx GetSettings(Document doc)
         {
-            AreaStorageEx find = XStorageUtil.ReadDataFromStringFieldStorage_<AreaStorageEx>(SchemaName, SchemaGuid.ToString(), DataStorageName, doc, false);
+            AreaStorageEx find = XStorageUtil.ReadDataFromStringFieldStorage_<AreaStorageEx>(SchemaName, SchemaGuid.ToString(), DataStorageName, doc, true);
             // Nothing stored yet gives the defaults.
             if (find == null) find = new AreaStorageEx();
             return find;

@@ -19,7 +19,7 @@ namespace SolbeVio.Utilities
 
         public IList<string> Get(Document doc)
         {
-            XDebugStorageEx find = XStorageUtil.ReadDataFromStringFieldStorage_<XDebugStorageEx>(SchemaName, SchemaGuid.ToString(), DataStorageName, doc, false);
+            XDebugStorageEx find = XStorageUtil.ReadDataFromStringFieldStorage_<XDebugStorageEx>(SchemaName, SchemaGuid.ToString(), DataStorageName, doc, true);
             return find == null ? new List<string>() : find.UniqueIds;
         }
 

@@ -167,15 +167,15 @@ namespace XLabUtil
         subTransaction.Start();
         element = XStorageUtil.GetDataStorage(schemaGuid, dataStorageName, document);
         // A newly created record must receive an entity at once, because GetDataStorage only finds
-        // records that hold one. The schema-creation call below writes that first entity.
+        // records that hold one. The write below builds the schema when the session lacks it, and
+        // writes that first entity.
         if (element == null)
         {
           element = (Autodesk.Revit.DB.Element) DataStorage.Create(document);
           element.Name = dataStorageName;
           // Stores a default instance of dataType under key, so Activator.CreateInstance needs a
-          // public parameterless constructor. The returned schema is not used here; only the side
-          // effect of writing the entity matters.
-          Schema mapFieldSchema = XStorageUtil.CreateMapFieldSchema(schemaName, schemaGuid, key, element, dataType);
+          // public parameterless constructor.
+          XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuid, key, Activator.CreateInstance(dataType), element);
         }
         subTransaction.Commit();
       }
@@ -201,7 +201,7 @@ namespace XLabUtil
           element.Name = datastorageName;
           // Same as the ElementId overload: the first entry is a default instance of dataType
           // under the string key.
-          Schema mapFieldSchema = XStorageUtil.CreateMapFieldSchema(schemaName, schemaGuid, key, element, dataType);
+          XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuid, key, Activator.CreateInstance(dataType), element);
         }
         subTransaction.Commit();
       }
@@ -225,7 +225,7 @@ namespace XLabUtil
           element.Name = datastorageName;
           // This overload starts the record with an empty string-to-string map instead of a
           // serialized default object.
-          Schema mapFieldSchema = XStorageUtil.CreateMapFieldSchema(schemaName, schemaGuid, element);
+          XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuid, (IDictionary<string, string>) new Dictionary<string, string>(), element);
         }
         subTransaction.Commit();
       }
@@ -250,8 +250,8 @@ namespace XLabUtil
         element = (Autodesk.Revit.DB.Element) DataStorage.Create(document);
         element.Name = dataStorageName;
         // Writes a serialized default instance of dataType into the string field, so the record
-        // can be found by GetDataStorage later.
-        Schema stringFieldSchema = XStorageUtil.CreateStringFieldSchema(schemaName, schemaGuid, element, dataType);
+        // can be found by GetDataStorage later. The schema is built only when the session lacks it.
+        XStorageUtil.WriteStringFieldToElement(schemaName, schemaGuid, Activator.CreateInstance(dataType), element);
       }
       return element == null ? (DataStorage) null : element as DataStorage;
     }
@@ -376,9 +376,9 @@ namespace XLabUtil
       Autodesk.Revit.DB.Document document,
       bool readOnly)
     {
-      // A true readOnly takes the get-or-create path, which may add a record. A false readOnly
+      // A false readOnly takes the get-or-create path, which may add a record. A true readOnly
       // only looks up an existing one.
-      Autodesk.Revit.DB.Element dataStorageElement = readOnly ? (Autodesk.Revit.DB.Element) XStorageUtil.GetOrCreateStringFieldStorage(schemaName, schemaGuidString, dataStorageName, typeof (T), document) : XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
+      Autodesk.Revit.DB.Element dataStorageElement = !readOnly ? (Autodesk.Revit.DB.Element) XStorageUtil.GetOrCreateStringFieldStorage(schemaName, schemaGuidString, dataStorageName, typeof (T), document) : XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
       return dataStorageElement == null ? default (T) : XStorageUtil.ReadStringFieldFromElement<T>(schemaGuidString, dataStorageElement);
     }
 
@@ -655,9 +655,9 @@ namespace XLabUtil
       bool flag = false;
       if (element == null)
         return false;
-      // This SubTransaction is not disposed by a using block. It is committed on success and
+      // This SubTransaction is disposed by a using declaration. It is committed on success and
       // rolled back before the exception is rethrown.
-      SubTransaction subTransaction = new SubTransaction(element.Document);
+      using SubTransaction subTransaction = new SubTransaction(element.Document);
       subTransaction.Start();
       try
       {
@@ -721,7 +721,7 @@ namespace XLabUtil
       bool flag = false;
       if (element == null)
         return false;
-      SubTransaction subTransaction = new SubTransaction(element.Document);
+      using SubTransaction subTransaction = new SubTransaction(element.Document);
       subTransaction.Start();
       try
       {

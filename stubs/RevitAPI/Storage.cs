@@ -36,13 +36,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Field GetField(string name) => fields.FirstOrDefault(f => f.FieldName == name);
         public static Schema Lookup(Guid guid) => registry.TryGetValue(guid, out var s) ? s : null;
 
-        /// <summary>A schema built again with the same GUID and fields is the one already registered.</summary>
+        /// <summary>A GUID that a registered schema holds cannot be built again in the session.</summary>
         internal static Schema Register(Schema schema)
         {
-            if (!registry.TryGetValue(schema.GUID, out var known)) return registry[schema.GUID] = schema;
-            string Layout(Schema s) => string.Join(";", s.fields.Select(f => f.FieldName + ":" + f.KeyType + ":" + f.ValueType));
-            if (Layout(known) != Layout(schema)) throw new InvalidOperationException("A schema with this GUID and another layout already exists.");
-            return known;
+            if (registry.ContainsKey(schema.GUID)) throw new InvalidOperationException("A schema with this GUID already exists.");
+            return registry[schema.GUID] = schema;
         }
     }
 

@@ -15,15 +15,21 @@ public class StorageTests
     public void ObjectsWrittenToStorageReadBackAfterTheModelIsOpenedAgain()
     {
         var doc = Model.Open("<Element class=\"Level\" id=\"1\" />");
-        string guid = Guid.NewGuid().ToString();
+        string guid = Guid.NewGuid().ToString(), single = Guid.NewGuid().ToString();
         Model.Edit(doc, () =>
         {
             XStorageUtil.WriteMapFieldToStorage("Notes", guid, "notes", new ElementId(1), new Note { Text = "level" }, doc);
-            XStorageUtil.WriteStringFieldToStorage("Single", Guid.NewGuid().ToString(), "single", new Note { Text = "one" }, doc);
+            XStorageUtil.WriteStringFieldToStorage("Single", single, "single", new Note { Text = "one" }, doc);
         });
         doc = Model.Reopen(doc);
         Assert.Equal("level", XStorageUtil.ReadDataFromDataMapFieldStorage_<Note>("Notes", guid, "notes", new ElementId(1), doc, false).Text);
         Assert.Equal("level", XStorageUtil.ReadMapFieldFromElement<Note>(guid, XStorageUtil.GetDataStorage(guid, "notes", doc), new ElementId(1)).Text);
+
+        var other = Model.Open("<Element class=\"Level\" id=\"1\" />");
+        Model.Edit(other, () => XStorageUtil.WriteMapFieldToStorage("Notes", guid, "notes", new ElementId(1), new Note { Text = "other" }, other)
+            && XStorageUtil.WriteStringFieldToStorage("Single", single, "single", new Note { Text = "two" }, other));
+        Assert.Equal("other", XStorageUtil.ReadDataFromDataMapFieldStorage_<Note>("Notes", guid, "notes", new ElementId(1), other, false).Text);
+        Assert.Equal("two", XStorageUtil.ReadDataFromStringFieldStorage_<Note>("Single", single, "single", other, true).Text);
     }
 
     [Fact]
@@ -67,6 +73,7 @@ public class StorageTests
         Assert.Null(XStorageUtil.ReadDataFromDataMapFieldStorage_(guid, "notes", doc, false));
         Assert.Empty(XStorageUtil.ReadDataDictionary_("Notes", guid, "notes", doc, false));
         Assert.Empty(XStorageUtil.GetDataMapFieldFromElement(doc, "notes", guid));
+        Assert.Null(XStorageUtil.ReadDataFromStringFieldStorage_<Note>("Notes", guid, "notes", doc, true));
 
         Model.Edit(doc, () =>
         {
