@@ -34,7 +34,7 @@ namespace XAreaApp
             s += "\t<VendorDescription>XAREA</VendorDescription>" + Environment.NewLine;
             s += "  </AddIn>" + Environment.NewLine;
 
-            s += "<RevitAddIns>";
+            s += "</RevitAddIns>";
 
 
 
@@ -301,6 +301,8 @@ namespace XAreaApp
             }
             // The first solid is used, and its first face is taken as planar.
             Solid solid = ge.Where(t => t is Solid).FirstOrDefault() as Solid;
+            if (null == solid)
+                return false;
             PlanarFace pFace = solid.Faces[0] as PlanarFace;
             IList<CurveLoop> loops = pFace.GetEdgesAsCurveLoops();
             if (null != loops && loops.Count > 0)
@@ -1182,8 +1184,8 @@ namespace XAreaApp
             return false;
         }
         /// <summary>
-        /// Writes the folder text into the browser sort parameter. Empty text or a missing
-        /// definition returns false without writing.
+        /// Writes the folder text into the browser sort parameter. Empty text, a missing definition
+        /// or an element without that parameter returns false without writing.
         /// </summary>
         public static bool SetBrowserSortParameter(Element elem, Definition defBrowserSort, string BrowserSort)
         {
@@ -1195,7 +1197,7 @@ namespace XAreaApp
 
             var p = elem.get_Parameter(defBrowserSort);
 
-            if (p.Id == new ElementId(BuiltInParameter.INVALID))
+            if (null == p || p.Id == new ElementId(BuiltInParameter.INVALID))
                 return false;
 
             return p.Set(BrowserSort);
@@ -1496,12 +1498,12 @@ namespace XAreaApp
         }
         /// <summary>
         /// Makes sure the tab exists before creating the panel on it. The name lookup searches the
-        /// add-ins tab panels, not the named tab.
+        /// panels of the named tab.
         /// </summary>
         public static RibbonPanel GetOrCreateRibbonPanel(UIControlledApplication uiapp, string tabName, string panelName)
         {
             GetOrCreateTab(uiapp, tabName);
-            var rpLab = uiapp.GetRibbonPanels().Where(t => t.Name == panelName).FirstOrDefault();
+            var rpLab = uiapp.GetRibbonPanels(tabName).Where(t => t.Name == panelName).FirstOrDefault();
             if (null == rpLab)
                 rpLab = uiapp.CreateRibbonPanel(tabName, panelName);
             return rpLab;

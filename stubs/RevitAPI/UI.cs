@@ -54,7 +54,8 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         readonly List<(string tab, RibbonPanel panel)> panels = new List<(string, RibbonPanel)>();
-        public List<RibbonPanel> GetRibbonPanels() => panels.Where(p => p.tab == "").Select(p => p.panel).ToList();
+        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels("");
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => panels.Where(p => p.tab == tabName).Select(p => p.panel).ToList();
         public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("", panelName);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {

@@ -117,6 +117,7 @@ public class HelperTests
         XUtils.GetOrCreateTab(app, "XLAB");
         XUtils.GetOrCreateTab(app, "XLAB");
         Assert.Single(Autodesk.Windows.ComponentManager.Ribbon.Tabs, t => t.Title == "XLAB");
+        Assert.Same(XUtils.GetOrCreateRibbonPanel(app, "XLAB", "Areas"), XUtils.GetOrCreateRibbonPanel(app, "XLAB", "Areas"));
         var grid = new System.Windows.Forms.DataGridView();
         XUtils.InitializeDGV(grid);
         Assert.False(grid.AllowUserToAddRows || grid.RowHeadersVisible);
