@@ -567,7 +567,7 @@ namespace XAreaApp
                 famTemplate = templatePaths.ElementAt(0);
                 return true;
             }
-            return false;
+            return true;
         }
         /// <summary>
         /// Uses the two-vertex family: end point 0 goes to placement point 0 and end point 1 to
@@ -751,6 +751,7 @@ namespace XAreaApp
                 if (views.Count() == 0)
                 {
                     t.RollBack();
+                    docfamily.Close(false);
                     return null;
                 }
                 ViewSheet view = views.FirstElement() as ViewSheet;
@@ -933,7 +934,7 @@ namespace XAreaApp
 
         /// <summary>
         /// Builds a mass family by extruding the loop on the template's first level by height. The
-        /// result is saved to disk per index i, not loaded into a project.
+        /// result is saved to the temp folder per index i, not loaded into a project.
         /// </summary>
         public static void GetOrCreateMass(Autodesk.Revit.ApplicationServices.Application app, CurveLoop loop, double height,int i, bool useTransaction = true)
         {
@@ -970,7 +971,7 @@ namespace XAreaApp
                 if (p != null) p.Set(height);
                 t.Commit();
             }
-            string path = @"C:\Users\jdoe\OneDrive - Telsatra\Dokumenter\05 Classification\ZoneTest\TempA_"+i.ToString() +".rfa";
+            string path = Path.Combine(Path.GetTempPath(), "TempA_"+i.ToString() +".rfa");
             docfamily.SaveAs(path);
             docfamily.Close();
         }
@@ -1042,7 +1043,7 @@ namespace XAreaApp
                 SketchPlane sketchPlane = SketchPlane.Create(docfamily, refA);
                 
                 Arc arc = Arc.Create(XYZ.Zero, 1.0, 0, Math.PI,
-                                   sketchPlane.GetPlane().Normal, XYZ.BasisZ);
+                                   XYZ.BasisX, XYZ.BasisZ);
                 docfamily.FamilyCreate.NewModelCurve(arc, sketchPlane);
 
                 t.Commit();

@@ -54,6 +54,11 @@ public class DebugTests
 
         XDebugUtils.CleanUpDebug(doc);
         Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)));
+
+        string mass = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "TempA_7.rfa");
+        System.IO.File.Delete(mass);
+        XDebugUtils.GetOrCreateMass(doc.Application, square, 3, 7);
+        Assert.True(System.IO.File.Exists(mass));
     }
 
     [Fact]
