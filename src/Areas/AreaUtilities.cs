@@ -168,7 +168,8 @@ public class AreaUtilities
                 var roomsInZone = GetRoomsInZone(allRooms, area);
                 if (roomsInZone.Count == 0)
                 {
-                    // A zone that lost all its rooms is reset, so it keeps no total from an earlier run.
+                    // A zone that lost all its rooms is reset, so it keeps no total from an earlier
+                    // run.
                     SetDoubleParameter(0, area.get_Parameter(AreaParameterUtil.GuidBRAe));
                     SetDoubleParameter(0, area.get_Parameter(AreaParameterUtil.GuidBRAb));
                     SetDoubleParameter(0, area.get_Parameter(AreaParameterUtil.GuidOpenArea));
