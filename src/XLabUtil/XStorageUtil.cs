@@ -17,8 +17,8 @@ namespace XLabUtil
   public class XStorageUtil
   {
     /// <summary>
-    /// The methods below use the literal "DataFieldName" rather than this constant, so a rename
-    /// here would not reach them.
+    /// Every schema below holds its data in one field of this name. Saved models find their data
+    /// by it, so it must not change.
     /// </summary>
     private const string _dataFieldName = "DataFieldName";
 
@@ -32,8 +32,8 @@ namespace XLabUtil
     {
       // Creation can return null only if the schema GUID string parses. A malformed GUID throws
       // from the Guid constructor instead.
-      DataStorage orCreateDataMapFieldStorage = XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, key, data.GetType(), document);
-      return orCreateDataMapFieldStorage != null && XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuidString, key, data, (Autodesk.Revit.DB.Element) orCreateDataMapFieldStorage);
+      DataStorage dataStorage = XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, key, data.GetType(), document);
+      return dataStorage != null && XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuidString, key, data, dataStorage);
     }
 
     public static bool WriteMapFieldToStorage(
@@ -44,8 +44,8 @@ namespace XLabUtil
       object data,
       Autodesk.Revit.DB.Document document)
     {
-      DataStorage orCreateDataMapFieldStorage = XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, key, data.GetType(), document);
-      return orCreateDataMapFieldStorage != null && XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuidString, key, data, (Autodesk.Revit.DB.Element) orCreateDataMapFieldStorage);
+      DataStorage dataStorage = XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, key, data.GetType(), document);
+      return dataStorage != null && XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuidString, key, data, dataStorage);
     }
 
     public static bool WriteMapFieldToStorage(
@@ -55,8 +55,8 @@ namespace XLabUtil
       IDictionary<string, string> data,
       Autodesk.Revit.DB.Document document)
     {
-      DataStorage orCreateDataMapFieldStorage = XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, document);
-      return orCreateDataMapFieldStorage != null && XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuidString, data, (Autodesk.Revit.DB.Element) orCreateDataMapFieldStorage);
+      DataStorage dataStorage = XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, document);
+      return dataStorage != null && XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuidString, data, dataStorage);
     }
 
     public static bool WriteStringFieldToStorage(
@@ -68,16 +68,15 @@ namespace XLabUtil
     {
       // The record is looked up or created outside the SubTransaction below. That step relies on
       // the caller's open transaction.
-      DataStorage orCreateStringFieldStorage = XStorageUtil.GetOrCreateStringFieldStorage(schemaName, schemaGuidString, dataStorageName, data.GetType(), document);
-      if (orCreateStringFieldStorage == null)
+      DataStorage dataStorage = XStorageUtil.GetOrCreateStringFieldStorage(schemaName, schemaGuidString, dataStorageName, data.GetType(), document);
+      if (dataStorage == null)
         return false;
       using (SubTransaction subTransaction = new SubTransaction(document))
       {
         subTransaction.Start();
-        // The int round trip only converts the bool result; 1 means the write succeeded.
-        int num = XStorageUtil.WriteStringFieldToElement(schemaName, schemaGuidString, data, (Autodesk.Revit.DB.Element) orCreateStringFieldStorage) ? 1 : 0;
+        bool written = XStorageUtil.WriteStringFieldToElement(schemaName, schemaGuidString, data, dataStorage);
         subTransaction.Commit();
-        return num != 0;
+        return written;
       }
     }
 
@@ -88,7 +87,7 @@ namespace XLabUtil
       object data,
       Autodesk.Revit.DB.Document document)
     {
-      bool flag = false;
+      bool written = false;
       Autodesk.Revit.DB.Element element = document.GetElement(key);
       // Opens its own top-level Transaction. This overload therefore cannot be called while
       // another transaction is open on the document. Any exception rolls everything back and
@@ -98,13 +97,13 @@ namespace XLabUtil
         try
         {
           transaction.Start();
-          Entity schemaEntity = (Entity) null;
+          Entity schemaEntity = null;
           // Works on the element with the given id itself, not on a DataStorage record. The map
           // key is that same id.
           if (XStorageUtil.GetSchemaEntity(ref schemaEntity, schemaName, schemaGuidString, key, element, data.GetType()))
           {
             XStorageUtil.SetDataMapFieldOnSchemaEntity(element, key, schemaEntity, data);
-            flag = true;
+            written = true;
           }
           transaction.Commit();
         }
@@ -114,7 +113,7 @@ namespace XLabUtil
           return false;
         }
       }
-      return flag;
+      return written;
     }
 
     private static bool GetSchemaEntity(
@@ -144,7 +143,7 @@ namespace XLabUtil
           schemaEntity = new Entity(schema);
         }
       }
-      catch (Exception ex)
+      catch
       {
         throw;
       }
@@ -159,7 +158,7 @@ namespace XLabUtil
       Type dataType,
       Autodesk.Revit.DB.Document document)
     {
-      Autodesk.Revit.DB.Element element = (Autodesk.Revit.DB.Element) null;
+      Autodesk.Revit.DB.Element element = null;
       // A SubTransaction can only start inside an open Transaction, so callers must already have
       // one running on document.
       using (SubTransaction subTransaction = new SubTransaction(document))
@@ -171,7 +170,7 @@ namespace XLabUtil
         // writes that first entity.
         if (element == null)
         {
-          element = (Autodesk.Revit.DB.Element) DataStorage.Create(document);
+          element = DataStorage.Create(document);
           element.Name = dataStorageName;
           // Stores a default instance of dataType under key, so Activator.CreateInstance needs a
           // public parameterless constructor.
@@ -179,7 +178,7 @@ namespace XLabUtil
         }
         subTransaction.Commit();
       }
-      return element == null ? (DataStorage) null : element as DataStorage;
+      return element as DataStorage;
     }
 
     public static DataStorage GetOrCreateDataMapFieldStorage(
@@ -190,14 +189,14 @@ namespace XLabUtil
       Type dataType,
       Autodesk.Revit.DB.Document document)
     {
-      Autodesk.Revit.DB.Element element = (Autodesk.Revit.DB.Element) null;
+      Autodesk.Revit.DB.Element element = null;
       using (SubTransaction subTransaction = new SubTransaction(document))
       {
         subTransaction.Start();
         element = XStorageUtil.GetDataStorage(schemaGuid, datastorageName, document);
         if (element == null)
         {
-          element = (Autodesk.Revit.DB.Element) DataStorage.Create(document);
+          element = DataStorage.Create(document);
           element.Name = datastorageName;
           // Same as the ElementId overload: the first entry is a default instance of dataType
           // under the string key.
@@ -205,7 +204,7 @@ namespace XLabUtil
         }
         subTransaction.Commit();
       }
-      return element == null ? (DataStorage) null : element as DataStorage;
+      return element as DataStorage;
     }
 
     public static DataStorage GetOrCreateDataMapFieldStorage(
@@ -214,22 +213,22 @@ namespace XLabUtil
       string datastorageName,
       Autodesk.Revit.DB.Document document)
     {
-      Autodesk.Revit.DB.Element element = (Autodesk.Revit.DB.Element) null;
+      Autodesk.Revit.DB.Element element = null;
       using (SubTransaction subTransaction = new SubTransaction(document))
       {
         subTransaction.Start();
         element = XStorageUtil.GetDataStorage(schemaGuid, datastorageName, document);
         if (element == null)
         {
-          element = (Autodesk.Revit.DB.Element) DataStorage.Create(document);
+          element = DataStorage.Create(document);
           element.Name = datastorageName;
           // This overload starts the record with an empty string-to-string map instead of a
           // serialized default object.
-          XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuid, (IDictionary<string, string>) new Dictionary<string, string>(), element);
+          XStorageUtil.WriteDataMapFieldToElement(schemaName, schemaGuid, new Dictionary<string, string>(), element);
         }
         subTransaction.Commit();
       }
-      return element == null ? (DataStorage) null : element as DataStorage;
+      return element as DataStorage;
     }
 
     /// <summary>
@@ -243,17 +242,17 @@ namespace XLabUtil
       Type dataType,
       Autodesk.Revit.DB.Document document)
     {
-      Autodesk.Revit.DB.Element element = (Autodesk.Revit.DB.Element) null;
+      Autodesk.Revit.DB.Element element = null;
       element = XStorageUtil.GetDataStorage(schemaGuid, dataStorageName, document);
       if (element == null)
       {
-        element = (Autodesk.Revit.DB.Element) DataStorage.Create(document);
+        element = DataStorage.Create(document);
         element.Name = dataStorageName;
         // Writes a serialized default instance of dataType into the string field, so the record
         // can be found by GetDataStorage later. The schema is built only when the session lacks it.
         XStorageUtil.WriteStringFieldToElement(schemaName, schemaGuid, Activator.CreateInstance(dataType), element);
       }
-      return element == null ? (DataStorage) null : element as DataStorage;
+      return element as DataStorage;
     }
 
     public static DataStorage GetStringFieldStorage(
@@ -275,7 +274,7 @@ namespace XLabUtil
       // When create is false, a missing record gives default(T) and nothing is written to the
       // document.
       DataStorage dataStorage = create ? XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, key, typeof (T), document) : XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
-      return dataStorage == null ? default (T) : XStorageUtil.ReadDataMapFieldFromElement<T>(schemaGuidString, key, (Autodesk.Revit.DB.Element) dataStorage);
+      return dataStorage == null ? default (T) : XStorageUtil.ReadDataMapFieldFromElement<T>(schemaGuidString, key, dataStorage);
     }
 
     public static T ReadDataFromDataMapFieldStorage_<T>(
@@ -287,7 +286,7 @@ namespace XLabUtil
       bool create)
     {
       DataStorage dataStorage = create ? XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, key, typeof (T), document) : XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
-      return dataStorage == null ? default (T) : XStorageUtil.ReadDataMapFieldFromElement<T>(schemaGuidString, key, (Autodesk.Revit.DB.Element) dataStorage);
+      return dataStorage == null ? default (T) : XStorageUtil.ReadDataMapFieldFromElement<T>(schemaGuidString, key, dataStorage);
     }
 
     public static IDictionary<string, string> ReadDataDictionary_(
@@ -299,7 +298,7 @@ namespace XLabUtil
     {
       DataStorage dataStorage = create ? XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, dataStorageName, document) : XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
       // Returns an empty dictionary, never null, when no record exists.
-      return dataStorage == null ? (IDictionary<string, string>) new Dictionary<string, string>() : XStorageUtil.ReadDataDictionary_(schemaGuidString, (Autodesk.Revit.DB.Element) dataStorage);
+      return dataStorage == null ? new Dictionary<string, string>() : XStorageUtil.ReadDataDictionary_(schemaGuidString, dataStorage);
     }
 
     public static T ReadDataFromDataMapStringStorage_<T>(
@@ -311,7 +310,7 @@ namespace XLabUtil
       bool create)
     {
       DataStorage dataStorage = create ? XStorageUtil.GetOrCreateDataMapFieldStorage(schemaName, schemaGuidString, datastorageName, key, typeof (T), document) : XStorageUtil.GetDataStorage(schemaGuidString, datastorageName, document);
-      return dataStorage == null ? default (T) : XStorageUtil.ReadDataMapFieldFromElement<T>(schemaGuidString, key, (Autodesk.Revit.DB.Element) dataStorage);
+      return dataStorage == null ? default (T) : XStorageUtil.ReadDataMapFieldFromElement<T>(schemaGuidString, key, dataStorage);
     }
 
     public static IDictionary<ElementId, string> ReadDataFromDataMapFieldStorage_(
@@ -323,7 +322,7 @@ namespace XLabUtil
       DataStorage dataStorage = XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
       // Unlike the string variants, this returns null rather than an empty map when the record is
       // missing.
-      return dataStorage == null ? (IDictionary<ElementId, string>) null : XStorageUtil.ReadDataMapFieldFromElement(schemaGuidString, (Autodesk.Revit.DB.Element) dataStorage);
+      return dataStorage == null ? null : XStorageUtil.ReadDataMapFieldFromElement(schemaGuidString, dataStorage);
     }
 
     public static IDictionary<string, string> ReadDataFromDataMapStringStorage_(
@@ -334,14 +333,14 @@ namespace XLabUtil
       bool readOnly)
     {
       DataStorage dataStorage = XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
-      return dataStorage == null ? (IDictionary<string, string>) new Dictionary<string, string>() : XStorageUtil.ReadDataMapStringFromElement(schemaGuidString, (Autodesk.Revit.DB.Element) dataStorage);
+      return dataStorage == null ? new Dictionary<string, string>() : XStorageUtil.ReadDataMapStringFromElement(schemaGuidString, dataStorage);
     }
 
     public static IDictionary<ElementId, string> ReadDataMapFieldFromElement(
       string schemaGuidString,
       Autodesk.Revit.DB.Element element)
     {
-      IDictionary<ElementId, string> dictionary = (IDictionary<ElementId, string>) new Dictionary<ElementId, string>();
+      IDictionary<ElementId, string> dictionary = new Dictionary<ElementId, string>();
       if (element == null)
         return dictionary;
       Guid guid = new Guid(schemaGuidString);
@@ -351,14 +350,14 @@ namespace XLabUtil
       Entity entity = element.GetEntity(schema);
       // The value returned by Get comes from the stored entity. Changes to it are not saved until
       // it is Set on the entity and the entity is stored with SetEntity.
-      return !entity.IsValid() ? dictionary : entity.Get<IDictionary<ElementId, string>>("DataFieldName");
+      return !entity.IsValid() ? dictionary : entity.Get<IDictionary<ElementId, string>>(_dataFieldName);
     }
 
     public static IDictionary<string, string> ReadDataMapStringFromElement(
       string schemaGuidString,
       Autodesk.Revit.DB.Element element)
     {
-      IDictionary<string, string> dictionary = (IDictionary<string, string>) new Dictionary<string, string>();
+      IDictionary<string, string> dictionary = new Dictionary<string, string>();
       if (element == null)
         return dictionary;
       Guid guid = new Guid(schemaGuidString);
@@ -366,7 +365,7 @@ namespace XLabUtil
       if (schema == null)
         return dictionary;
       Entity entity = element.GetEntity(schema);
-      return !entity.IsValid() ? dictionary : entity.Get<IDictionary<string, string>>("DataFieldName");
+      return !entity.IsValid() ? dictionary : entity.Get<IDictionary<string, string>>(_dataFieldName);
     }
 
     public static T ReadDataFromStringFieldStorage_<T>(
@@ -378,7 +377,7 @@ namespace XLabUtil
     {
       // A false readOnly takes the get-or-create path, which may add a record. A true readOnly
       // only looks up an existing one.
-      Autodesk.Revit.DB.Element dataStorageElement = !readOnly ? (Autodesk.Revit.DB.Element) XStorageUtil.GetOrCreateStringFieldStorage(schemaName, schemaGuidString, dataStorageName, typeof (T), document) : XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
+      Autodesk.Revit.DB.Element dataStorageElement = !readOnly ? XStorageUtil.GetOrCreateStringFieldStorage(schemaName, schemaGuidString, dataStorageName, typeof (T), document) : XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
       return dataStorageElement == null ? default (T) : XStorageUtil.ReadStringFieldFromElement<T>(schemaGuidString, dataStorageElement);
     }
 
@@ -406,7 +405,7 @@ namespace XLabUtil
       string s = null;
       // This throws if the schema's map was built with string keys, because the map is read with
       // ElementId keys here.
-      IDictionary<ElementId, string> dictionary = entity.Get<IDictionary<ElementId, string>>("DataFieldName");
+      IDictionary<ElementId, string> dictionary = entity.Get<IDictionary<ElementId, string>>(_dataFieldName);
       if (dictionary.ContainsKey(key))
         s = dictionary[key];
       // A missing key and a stored null both give default(T) without touching the serializer.
@@ -419,7 +418,7 @@ namespace XLabUtil
         {
           // The stored text must be XML produced for exactly type T. A mismatch or malformed text
           // is swallowed and gives default(T).
-          return (T) xmlSerializer.Deserialize((TextReader) stringReader);
+          return (T) xmlSerializer.Deserialize(stringReader);
         }
         catch
         {
@@ -443,7 +442,7 @@ namespace XLabUtil
       if (!entity.IsValid())
         return default (T);
       string s = null;
-      IDictionary<ElementId, string> dictionary = entity.Get<IDictionary<ElementId, string>>("DataFieldName");
+      IDictionary<ElementId, string> dictionary = entity.Get<IDictionary<ElementId, string>>(_dataFieldName);
       if (dictionary.ContainsKey(key))
         s = dictionary[key];
       if (s == null)
@@ -453,7 +452,7 @@ namespace XLabUtil
       {
         try
         {
-          return (T) xmlSerializer.Deserialize((TextReader) stringReader);
+          return (T) xmlSerializer.Deserialize(stringReader);
         }
         catch
         {
@@ -478,7 +477,7 @@ namespace XLabUtil
         return default (T);
       string s = null;
       // Requires a schema created with string keys.
-      IDictionary<string, string> dictionary = entity.Get<IDictionary<string, string>>("DataFieldName");
+      IDictionary<string, string> dictionary = entity.Get<IDictionary<string, string>>(_dataFieldName);
       if (dictionary.ContainsKey(key))
         s = dictionary[key];
       if (s == null)
@@ -488,7 +487,7 @@ namespace XLabUtil
       {
         try
         {
-          return (T) xmlSerializer.Deserialize((TextReader) stringReader);
+          return (T) xmlSerializer.Deserialize(stringReader);
         }
         catch
         {
@@ -501,7 +500,7 @@ namespace XLabUtil
       string schemaGuidString,
       Autodesk.Revit.DB.Element element)
     {
-      IDictionary<string, string> dictionary = (IDictionary<string, string>) new Dictionary<string, string>();
+      IDictionary<string, string> dictionary = new Dictionary<string, string>();
       if (element == null)
         return dictionary;
       Guid guid = new Guid(schemaGuidString);
@@ -511,9 +510,9 @@ namespace XLabUtil
       Entity entity = element.GetEntity(schema);
       if (!entity.IsValid())
         return dictionary;
-      IDictionary<string, string> objA = entity.Get<IDictionary<string, string>>("DataFieldName");
+      IDictionary<string, string> map = entity.Get<IDictionary<string, string>>(_dataFieldName);
       // Falls back to the empty dictionary if the field yields null.
-      return objA != null ? objA : dictionary;
+      return map != null ? map : dictionary;
     }
 
     public static T ReadStringFieldFromElement<T>(
@@ -530,7 +529,7 @@ namespace XLabUtil
       if (!entity.IsValid())
         return default (T);
       // Reads the simple string field. Calling this on a map-field schema fails in Get.
-      string s = entity.Get<string>("DataFieldName");
+      string s = entity.Get<string>(_dataFieldName);
       if (s == null)
         return default (T);
       XmlSerializer xmlSerializer = new XmlSerializer(typeof (T));
@@ -538,7 +537,7 @@ namespace XLabUtil
       {
         try
         {
-          return (T) xmlSerializer.Deserialize((TextReader) stringReader);
+          return (T) xmlSerializer.Deserialize(stringReader);
         }
         catch
         {
@@ -556,13 +555,13 @@ namespace XLabUtil
       DataStorage dataStorage = XStorageUtil.GetDataStorage(schemaGuidString, dataStorageName, document);
       // Every miss returns an empty SortedDictionary, so callers can iterate without a null check.
       if (dataStorage == null)
-        return (IDictionary<ElementId, string>) new SortedDictionary<ElementId, string>();
+        return new SortedDictionary<ElementId, string>();
       Guid guid = new Guid(schemaGuidString);
       Schema schema = Schema.Lookup(guid);
       if (schema == null)
-        return (IDictionary<ElementId, string>) new SortedDictionary<ElementId, string>();
-      Entity entity = ((Autodesk.Revit.DB.Element) dataStorage).GetEntity(schema);
-      return !entity.IsValid() ? (IDictionary<ElementId, string>) new SortedDictionary<ElementId, string>() : entity.Get<IDictionary<ElementId, string>>("DataFieldName");
+        return new SortedDictionary<ElementId, string>();
+      Entity entity = dataStorage.GetEntity(schema);
+      return !entity.IsValid() ? new SortedDictionary<ElementId, string>() : entity.Get<IDictionary<ElementId, string>>(_dataFieldName);
     }
 
     public static bool RenameDataMapFieldKey(
@@ -579,11 +578,11 @@ namespace XLabUtil
       Schema schema = Schema.Lookup(guid);
       if (schema == null)
         return false;
-      Entity entity = ((Autodesk.Revit.DB.Element) dataStorage).GetEntity(schema);
+      Entity entity = dataStorage.GetEntity(schema);
       if (!entity.IsValid())
         return false;
       // Works only on string-keyed map schemas.
-      IDictionary<string, string> dictionary = entity.Get<IDictionary<string, string>>("DataFieldName");
+      IDictionary<string, string> dictionary = entity.Get<IDictionary<string, string>>(_dataFieldName);
       string data = string.Empty;
       // If keyOld is absent, keyNew is still added, with an empty string as its value. For
       // example, renaming "a" to "b" when only "c" exists gives {"c": x, "b": ""}.
@@ -602,8 +601,8 @@ namespace XLabUtil
       {
         subTransaction.Start();
         // The Set must come before SetEntity; otherwise the stored entity keeps the old map.
-        entity.Set<IDictionary<string, string>>("DataFieldName", dictionary);
-        ((Autodesk.Revit.DB.Element) dataStorage).SetEntity(entity);
+        entity.Set<IDictionary<string, string>>(_dataFieldName, dictionary);
+        dataStorage.SetEntity(entity);
         subTransaction.Commit();
       }
       return true;
@@ -622,10 +621,10 @@ namespace XLabUtil
       Schema schema = Schema.Lookup(guid);
       if (schema == null)
         return false;
-      Entity entity = ((Autodesk.Revit.DB.Element) dataStorage).GetEntity(schema);
+      Entity entity = dataStorage.GetEntity(schema);
       if (!entity.IsValid())
         return false;
-      IDictionary<string, string> dictionary = entity.Get<IDictionary<string, string>>("DataFieldName");
+      IDictionary<string, string> dictionary = entity.Get<IDictionary<string, string>>(_dataFieldName);
       // Returns false both for a missing key and for a failed removal. In either case no write
       // happens.
       if (dictionary.ContainsKey(key))
@@ -638,8 +637,8 @@ namespace XLabUtil
       using (SubTransaction subTransaction = new SubTransaction(document))
       {
         subTransaction.Start();
-        entity.Set<IDictionary<string, string>>("DataFieldName", dictionary);
-        ((Autodesk.Revit.DB.Element) dataStorage).SetEntity(entity);
+        entity.Set<IDictionary<string, string>>(_dataFieldName, dictionary);
+        dataStorage.SetEntity(entity);
         subTransaction.Commit();
       }
       return true;
@@ -652,7 +651,7 @@ namespace XLabUtil
       object data,
       Autodesk.Revit.DB.Element element)
     {
-      bool flag = false;
+      bool written = false;
       if (element == null)
         return false;
       // This SubTransaction is disposed by a using declaration. It is committed on success and
@@ -661,22 +660,22 @@ namespace XLabUtil
       subTransaction.Start();
       try
       {
-        Entity schemaEntity = (Entity) null;
+        Entity schemaEntity = null;
         // The schema is created on first use with a default instance of data's runtime type under
         // key. The real data then overwrites that entry.
         if (XStorageUtil.GetOrCreateMapFieldSchemaEntity(ref schemaEntity, schemaName, key, schemaGuidString, element, data.GetType()))
         {
           XStorageUtil.SetDataMapFieldOnSchemaEntity(element, key, schemaEntity, data);
-          flag = true;
+          written = true;
         }
         subTransaction.Commit();
       }
-      catch (Exception ex)
+      catch
       {
         subTransaction.RollBack();
         throw;
       }
-      return flag;
+      return written;
     }
 
     public static bool WriteDataMapFieldToElement(
@@ -686,7 +685,7 @@ namespace XLabUtil
       object data,
       Autodesk.Revit.DB.Element element)
     {
-      bool flag = false;
+      bool written = false;
       if (element == null)
         return false;
       using (SubTransaction subTransaction = new SubTransaction(element.Document))
@@ -694,22 +693,22 @@ namespace XLabUtil
         subTransaction.Start();
         try
         {
-          Entity schemaEntity = (Entity) null;
+          Entity schemaEntity = null;
           // Same flow as the ElementId overload, but for a string-keyed schema.
           if (XStorageUtil.GetOrCreateMapFieldSchemaEntity(ref schemaEntity, schemaName, key, schemaGuidString, element, data.GetType()))
           {
             XStorageUtil.SetDataMapFieldOnSchemaEntity(element, key, schemaEntity, data);
-            flag = true;
+            written = true;
           }
           subTransaction.Commit();
         }
-        catch (Exception ex)
+        catch
         {
           subTransaction.RollBack();
           throw;
         }
       }
-      return flag;
+      return written;
     }
 
     public static bool WriteDataMapFieldToElement(
@@ -718,29 +717,29 @@ namespace XLabUtil
       IDictionary<string, string> data,
       Autodesk.Revit.DB.Element element)
     {
-      bool flag = false;
+      bool written = false;
       if (element == null)
         return false;
       using SubTransaction subTransaction = new SubTransaction(element.Document);
       subTransaction.Start();
       try
       {
-        Entity schemaEntity = (Entity) null;
+        Entity schemaEntity = null;
         if (XStorageUtil.GetOrCreateMapFieldSchemaEntity(ref schemaEntity, schemaName, schemaGuidString, element))
         {
           // Replaces the whole map with data. Keys that are not in data are dropped from storage.
-          schemaEntity.Set<IDictionary<string, string>>("DataFieldName", data);
+          schemaEntity.Set<IDictionary<string, string>>(_dataFieldName, data);
           element.SetEntity(schemaEntity);
-          flag = true;
+          written = true;
         }
         subTransaction.Commit();
       }
-      catch (Exception ex)
+      catch
       {
         subTransaction.RollBack();
         throw;
       }
-      return flag;
+      return written;
     }
 
     public static bool WriteStringFieldToElement(
@@ -749,7 +748,7 @@ namespace XLabUtil
       object data,
       Autodesk.Revit.DB.Element element)
     {
-      bool flag = false;
+      bool written = false;
       if (element == null)
         return false;
       using (SubTransaction subTransaction = new SubTransaction(element.Document))
@@ -757,23 +756,23 @@ namespace XLabUtil
         subTransaction.Start();
         try
         {
-          Entity schemaEntity = (Entity) null;
+          Entity schemaEntity = null;
           // The string field holds exactly one object. Each write replaces the previous XML
           // completely.
           if (XStorageUtil.GetOrCreateStringFieldSchemaEntity(ref schemaEntity, schemaName, schemaGuidString, element, data.GetType()))
           {
             XStorageUtil.SetStringFieldOnSchemaEntity(element, schemaEntity, data);
-            flag = true;
+            written = true;
           }
           subTransaction.Commit();
         }
-        catch (Exception ex)
+        catch
         {
           subTransaction.RollBack();
           throw;
         }
       }
-      return flag;
+      return written;
     }
 
     /// <summary>
@@ -784,14 +783,14 @@ namespace XLabUtil
       Autodesk.Revit.DB.Element element,
       string strGuidSchema)
     {
-      bool flag = false;
+      bool deleted = false;
       if (element == null)
         return false;
       Guid guid = new Guid(strGuidSchema);
       Schema schema = Schema.Lookup(guid);
       if (schema != null)
-        flag = element.DeleteEntity(schema);
-      return flag;
+        deleted = element.DeleteEntity(schema);
+      return deleted;
     }
 
     /// <summary>
@@ -804,22 +803,22 @@ namespace XLabUtil
       string dataStorageName,
       Autodesk.Revit.DB.Document document)
     {
-      Autodesk.Revit.DB.Element element = (Autodesk.Revit.DB.Element) null;
+      Autodesk.Revit.DB.Element element = null;
       Guid guid = new Guid(schemaGuid);
       Schema schema = Schema.Lookup(guid);
       if (schema != null)
       {
-        Entity entity = (Entity) null;
-        FilteredElementIterator elementIterator = new FilteredElementCollector(document).WherePasses((ElementFilter) new ElementClassFilter(typeof (DataStorage))).GetElementIterator();
+        Entity entity = null;
+        FilteredElementIterator elementIterator = new FilteredElementCollector(document).WherePasses(new ElementClassFilter(typeof (DataStorage))).GetElementIterator();
         while (elementIterator.MoveNext())
         {
           DataStorage current = (DataStorage) elementIterator.Current;
-          entity = ((Autodesk.Revit.DB.Element) current).GetEntity(schema);
+          entity = current.GetEntity(schema);
           // The entity check comes before the name check. Two records with the same name but
           // different schemas therefore stay separate.
-          if (entity != null && entity.IsValid() && ((Autodesk.Revit.DB.Element) current).Name == dataStorageName)
+          if (entity != null && entity.IsValid() && current.Name == dataStorageName)
           {
-            element = (Autodesk.Revit.DB.Element) current;
+            element = current;
             break;
           }
         }
@@ -848,7 +847,7 @@ namespace XLabUtil
           schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
           // The key type is fixed here as ElementId. A schema cannot later switch to string keys
           // under the same GUID.
-          schemaBuilder.AddMapField("DataFieldName", typeof (ElementId), typeof (string)).SetDocumentation("Generic data field");
+          schemaBuilder.AddMapField(_dataFieldName, typeof (ElementId), typeof (string)).SetDocumentation("Generic data field");
           schemaBuilder.SetSchemaName(schemaName);
           schema = schemaBuilder.Finish();
           Entity entity = new Entity(schema);
@@ -857,7 +856,7 @@ namespace XLabUtil
           object instance = Activator.CreateInstance(defaultDataType);
           XStorageUtil.SetDataMapFieldOnSchemaEntity(element, key, entity, instance);
         }
-        catch (Exception ex)
+        catch
         {
           subTransaction.RollBack();
           throw;
@@ -884,14 +883,14 @@ namespace XLabUtil
           schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
           schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
           // The key type is fixed here as string.
-          schemaBuilder.AddMapField("DataFieldName", typeof (string), typeof (string)).SetDocumentation("Generic data field");
+          schemaBuilder.AddMapField(_dataFieldName, typeof (string), typeof (string)).SetDocumentation("Generic data field");
           schemaBuilder.SetSchemaName(schemaName);
           schema = schemaBuilder.Finish();
           Entity entity = new Entity(schema);
           object instance = Activator.CreateInstance(defaultDataType);
           XStorageUtil.SetDataMapFieldOnSchemaEntity(element, key, entity, instance);
         }
-        catch (Exception ex)
+        catch
         {
           subTransaction.RollBack();
           throw;
@@ -915,14 +914,14 @@ namespace XLabUtil
           SchemaBuilder schemaBuilder = new SchemaBuilder(new Guid(schemaGuidString));
           schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
           schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
-          schemaBuilder.AddMapField("DataFieldName", typeof (string), typeof (string)).SetDocumentation("Generic data field");
+          schemaBuilder.AddMapField(_dataFieldName, typeof (string), typeof (string)).SetDocumentation("Generic data field");
           schemaBuilder.SetSchemaName(schemaName);
           schema = schemaBuilder.Finish();
           Entity entity = new Entity(schema);
-          entity.Set<IDictionary<string, string>>("DataFieldName", (IDictionary<string, string>) new Dictionary<string, string>());
+          entity.Set<IDictionary<string, string>>(_dataFieldName, new Dictionary<string, string>());
           element.SetEntity(entity);
         }
-        catch (Exception ex)
+        catch
         {
           subTransaction.RollBack();
           throw;
@@ -948,14 +947,14 @@ namespace XLabUtil
           schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
           schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
           // A simple string field, not a map: one XML document per record.
-          schemaBuilder.AddSimpleField("DataFieldName", typeof (string)).SetDocumentation("Generic data field");
+          schemaBuilder.AddSimpleField(_dataFieldName, typeof (string)).SetDocumentation("Generic data field");
           schemaBuilder.SetSchemaName(schemaName);
           schema = schemaBuilder.Finish();
           Entity entity = new Entity(schema);
           object instance = Activator.CreateInstance(defaultDataType);
           XStorageUtil.SetStringFieldOnSchemaEntity(element, entity, instance);
         }
-        catch (Exception ex)
+        catch
         {
           subTransaction.RollBack();
           throw;
@@ -976,8 +975,8 @@ namespace XLabUtil
       XmlSerializer xmlSerializer = new XmlSerializer(data.GetType());
       using (StringWriter stringWriter = new StringWriter())
       {
-        xmlSerializer.Serialize((TextWriter) stringWriter, data);
-        IDictionary<ElementId, string> dictionary = schemaEntity.Get<IDictionary<ElementId, string>>("DataFieldName");
+        xmlSerializer.Serialize(stringWriter, data);
+        IDictionary<ElementId, string> dictionary = schemaEntity.Get<IDictionary<ElementId, string>>(_dataFieldName);
         // Overwrites an existing key and adds a missing one, so repeated writes are idempotent per
         // key.
         if (dictionary.ContainsKey(key))
@@ -986,7 +985,7 @@ namespace XLabUtil
           dictionary.Add(key, stringWriter.ToString());
         // Get returns a working copy, so both Set and SetEntity are needed to store the updated
         // map.
-        schemaEntity.Set<IDictionary<ElementId, string>>("DataFieldName", dictionary);
+        schemaEntity.Set<IDictionary<ElementId, string>>(_dataFieldName, dictionary);
         element.SetEntity(schemaEntity);
       }
     }
@@ -1000,13 +999,13 @@ namespace XLabUtil
       XmlSerializer xmlSerializer = new XmlSerializer(data.GetType());
       using (StringWriter stringWriter = new StringWriter())
       {
-        xmlSerializer.Serialize((TextWriter) stringWriter, data);
-        IDictionary<string, string> dictionary = schemaEntity.Get<IDictionary<string, string>>("DataFieldName");
+        xmlSerializer.Serialize(stringWriter, data);
+        IDictionary<string, string> dictionary = schemaEntity.Get<IDictionary<string, string>>(_dataFieldName);
         if (dictionary.ContainsKey(key))
           dictionary[key] = stringWriter.ToString();
         else
           dictionary.Add(key, stringWriter.ToString());
-        schemaEntity.Set<IDictionary<string, string>>("DataFieldName", dictionary);
+        schemaEntity.Set<IDictionary<string, string>>(_dataFieldName, dictionary);
         element.SetEntity(schemaEntity);
       }
     }
@@ -1018,7 +1017,7 @@ namespace XLabUtil
     {
       // The caller's dictionary becomes the stored map as is; an empty dictionary clears all
       // entries.
-      schemaEntity.Set<IDictionary<string, string>>("DataFieldName", data);
+      schemaEntity.Set<IDictionary<string, string>>(_dataFieldName, data);
       element.SetEntity(schemaEntity);
     }
 
@@ -1030,9 +1029,9 @@ namespace XLabUtil
       XmlSerializer xmlSerializer = new XmlSerializer(data.GetType());
       using (StringWriter stringWriter = new StringWriter())
       {
-        xmlSerializer.Serialize((TextWriter) stringWriter, data);
+        xmlSerializer.Serialize(stringWriter, data);
         // The whole serialized object is stored in one string value.
-        schemaEntity.Set<string>("DataFieldName", stringWriter.ToString());
+        schemaEntity.Set<string>(_dataFieldName, stringWriter.ToString());
         element.SetEntity(schemaEntity);
       }
     }
@@ -1066,7 +1065,7 @@ namespace XLabUtil
           schemaEntity = new Entity(schema);
         }
       }
-      catch (Exception ex)
+      catch
       {
         throw;
       }
@@ -1098,7 +1097,7 @@ namespace XLabUtil
           schemaEntity = new Entity(schema);
         }
       }
-      catch (Exception ex)
+      catch
       {
         throw;
       }
@@ -1128,7 +1127,7 @@ namespace XLabUtil
           schemaEntity = new Entity(schema);
         }
       }
-      catch (Exception ex)
+      catch
       {
         throw;
       }
@@ -1159,7 +1158,7 @@ namespace XLabUtil
           schemaEntity = new Entity(schema);
         }
       }
-      catch (Exception ex)
+      catch
       {
         throw;
       }
@@ -1188,7 +1187,7 @@ namespace XLabUtil
           schemaEntity = new Entity(schema);
         }
       }
-      catch (Exception ex)
+      catch
       {
         throw;
       }
