@@ -96,13 +96,13 @@ namespace XAreaApp
 
             XYZ v_z = v.Where(v => IsUpVector(v)).ToList()[0];
 
-            var __v = v.Where(v => !v.IsAlmostEqualTo(v_z)).ToList();
-            var _v = __v[0];
-            var v_ = __v[1];
+            var planVectors = v.Where(v => !v.IsAlmostEqualTo(v_z)).ToList();
+            var v_a = planVectors[0];
+            var v_b = planVectors[1];
 
             // The plan edges are ordered so that x cross y points up, keeping the frame
             // right-handed. For example, (1,0,0) cross (0,1,0) gives (0,0,1).
-            var twoVectors = (_v.CrossProduct(v_).Normalize().IsAlmostEqualTo(v_z.Normalize())) ? (_v, v_) : (v_, _v);
+            var twoVectors = (v_a.CrossProduct(v_b).Normalize().IsAlmostEqualTo(v_z.Normalize())) ? (v_a, v_b) : (v_b, v_a);
 
             XYZ v_x = twoVectors.Item1;
             XYZ v_y = twoVectors.Item2;
