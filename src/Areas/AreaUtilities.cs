@@ -188,14 +188,14 @@ public class AreaUtilities
                 // with the zone name, e.g. 80.0 from rooms and 12.5 from regions gives 92.5.
                 double boligSum = boligAreaRoomsArea + regionAreaInZone;
 
-                double fellesRoomSum = GetRoomsFiltered(roomsInZone, "BRA-e")
+                double externalRoomSum = GetRoomsFiltered(roomsInZone, "BRA-e")
                     .Select(t => t.Area).Sum();
                 double openAreaSum = GetRoomsFiltered(roomsInZone, "Åpent areal")
                     .Select(t => t.Area).Sum();
-                var fellesParameter = area.get_Parameter(AreaParameterUtil.GuidBRAe);
+                var externalParameter = area.get_Parameter(AreaParameterUtil.GuidBRAe);
                 var boligParameter = area.get_Parameter(AreaParameterUtil.GuidBRAb);
                 var openParameter = area.get_Parameter(AreaParameterUtil.GuidOpenArea);
-                SetDoubleParameter(fellesRoomSum, fellesParameter);
+                SetDoubleParameter(externalRoomSum, externalParameter);
                 SetDoubleParameter(boligSum, boligParameter);
                 SetDoubleParameter(openAreaSum, openParameter);
                 // Only regions and BRA-b rooms are kept for the per-level residential sum, so the
