@@ -11,7 +11,7 @@ namespace XAreaApp
         /// </summary>
         private static global::Autodesk.Revit.DB.Color Convert(System.Drawing.Color p)
         {
-            return new global::Autodesk.Revit.DB.Color((byte)p.R, (byte)p.G, (byte)p.B);
+            return new global::Autodesk.Revit.DB.Color(p.R, p.G, p.B);
         }
         public static global::Autodesk.Revit.DB.Color Black(this global::Autodesk.Revit.DB.Color color)
         {

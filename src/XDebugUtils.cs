@@ -1260,12 +1260,12 @@ namespace XAreaApp
 
             Category cat = Category.GetCategory(doc, categoryId);
 
-            IEnumerable<string> cts = cat.SubCategories.Cast<Category>().Select(dg => (Category)dg)
+            IEnumerable<string> cts = cat.SubCategories.Cast<Category>()
             .Select(t => t.Name).ToList();
             Category realsub = null;
             if (cts.Where(t => t == subCategoryName).Any())
             {
-                realsub = cat.SubCategories.Cast<Category>().Select(dg => (Category)dg).Where(t => t.Name == subCategoryName).First();
+                realsub = cat.SubCategories.Cast<Category>().Where(t => t.Name == subCategoryName).First();
                 GraphicsStyle gs = realsub.GetGraphicsStyle(GraphicsStyleType.Projection);
                 if (gs != null) gstyleId = gs;
                 return realsub;

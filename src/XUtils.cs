@@ -777,7 +777,7 @@ namespace XAreaApp
         {
             List<PlanarFace> faces = new List<PlanarFace>();
 
-            List<Face> fs = solid.Faces.Cast<Face>().Select(elem => elem).ToList();
+            List<Face> fs = solid.Faces.Cast<Face>().ToList();
             for (int i = 0; i < fs.Count; i++)
             {
                 if (!(fs[i] is PlanarFace pFace))
@@ -791,7 +791,7 @@ namespace XAreaApp
             if (faces.Count > 0)
             {
                 var sort = faces.OrderBy(t => t.Area);
-                return sort.Last() as PlanarFace;
+                return sort.Last();
             }
 
             return null;
@@ -837,8 +837,7 @@ namespace XAreaApp
                 roomTypes.Add(et);
             }
 
-            var retVal = roomTypes;
-            return retVal;
+            return roomTypes;
         }
         /// <summary>
         /// The category of the first selected room or MEP space decides which category is kept.
@@ -1293,8 +1292,7 @@ namespace XAreaApp
         {
             var folders = bo.GetFolderItems(elem.Id);
             if (folders == null)
-                return new List<ElementId>();;
-            List<ElementId> folderIds = new List<ElementId>();
+                return new List<ElementId>();
             
             return folders.Select(t => t.ElementId).ToList();
         }
