@@ -809,8 +809,8 @@ namespace XAreaApp
                 if (templatePaths.Count() == 0) return null;
                 templatPath = templatePaths.ElementAt(0);
             }
-            var dutiles = docProject.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId();
-            double size = UnitUtils.ConvertToInternalUnits(40, dutiles);
+            var utype = docProject.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId();
+            double size = UnitUtils.ConvertToInternalUnits(40, utype);
             double scale = 4;
             var docfamily = docProject.Application.NewFamilyDocument(templatPath);
             Curve arc = Arc.Create(XYZ.Zero, size * scale, 0, 2 * Math.PI, XYZ.BasisX, XYZ.BasisY);
@@ -1150,15 +1150,15 @@ namespace XAreaApp
         /// </summary>
         private static SolidOptions GetSolidOptions(Document doc, bool useTransaction)
         {
-            Material m5 = GetOrCreateMaterial(doc, ColorExtensionMethods.Grey(Color.InvalidColorValue), "Debug_Transparent", useTransaction, 90);
+            Material transparent = GetOrCreateMaterial(doc, ColorExtensionMethods.Grey(Color.InvalidColorValue), "Debug_Transparent", useTransaction, 90);
             GraphicsStyle gs = GetGraphicStyle(doc);
-            return new SolidOptions(m5.Id, gs.Id);
+            return new SolidOptions(transparent.Id, gs.Id);
         }
 
         private static SolidOptions GetSolidOptions(Document doc, ElementId styleId, bool useTransaction)
         {
-            Material m5 = GetOrCreateMaterial(doc, ColorExtensionMethods.Grey(Color.InvalidColorValue), "Debug_Transparent", useTransaction, 90);
-            return new SolidOptions(m5.Id, styleId);
+            Material transparent = GetOrCreateMaterial(doc, ColorExtensionMethods.Grey(Color.InvalidColorValue), "Debug_Transparent", useTransaction, 90);
+            return new SolidOptions(transparent.Id, styleId);
         }
 
         private static SolidOptions GetSolidOptions(ElementId materialId, ElementId styleId, bool useTransaction)
@@ -1283,8 +1283,8 @@ namespace XAreaApp
         /// </summary>
         private static void CreateMaterialsForSpecialSubcategories(Document doc, int id, Category category, string subCategoryName)
         {
-            Material m5 = GetOrCreateMaterial(doc, ColorExtensionMethods.Grey(Color.InvalidColorValue), "", false, 80);
-            category.Material = m5;
+            Material transparent = GetOrCreateMaterial(doc, ColorExtensionMethods.Grey(Color.InvalidColorValue), "", false, 80);
+            category.Material = transparent;
         }
 
         /// <summary>
